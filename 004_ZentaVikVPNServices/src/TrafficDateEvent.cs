@@ -1,0 +1,6 @@
+namespace ZentaVik.VPNServices;
+
+/// <summary>
+/// Both counts are unsigned 64-bit, with bytes received first and bytes sent second.
+/// </summary>
+public delegate void TrafficDateEvent(ulong bytesReceived, ulong bytesSend);

@@ -1,0 +1,55 @@
+using System;
+using System.Runtime.InteropServices;
+using ZalbeLio.Helpers;
+
+namespace ZalbeLio.Components.CreateProcess
+{
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.StyleCop.CSharp.NamingRules", "SA1310:FieldNamesMustNotContainUnderscore", Justification = "Reviewed. Suppression is OK here.")]
+    public static class CreateProcessEx
+    {
+        /// <summary>
+        /// Starts a Process and attach a debugger.
+        /// </summary>
+        /// <param name="aExecuteable">The atexecuteable.</param>
+        /// <param name="aParams">The atparams.</param>
+        public static void CreateProcessWithDebug(string aExecuteable, string aParams)
+        {
+            PROCESS_INFORMATION sProcessInfo = new PROCESS_INFORMATION();
+            STARTUPINFO stSTARTUPINFO = new STARTUPINFO();
+            stSTARTUPINFO.wShowWindow = 1;
+            SECURITY_ATTRIBUTES stSecuAttribs = new SECURITY_ATTRIBUTES();
+            SECURITY_ATTRIBUTES stSecuAttribs2 = new SECURITY_ATTRIBUTES();
+            stSecuAttribs.length = Marshal.SizeOf(stSecuAttribs);
+            stSecuAttribs2.length = Marshal.SizeOf(stSecuAttribs2);
+
+            HelperFunctions.DebugLine(CreateProcess(aExecuteable, aParams, ref stSecuAttribs, ref stSecuAttribs2, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo).ToString());
+        }
+
+        /// <summary>
+        /// Creates the new process.
+        /// </summary>
+        /// <param name="lpApplicationName">Name of the Application to launch.</param>
+        /// <param name="lpCommandLine">The command line.</param>
+        /// <param name="lpProcessAttributes">The process attributes.</param>
+        /// <param name="lpThreadAttributes">The thread attributes.</param>
+        /// <param name="bInheritHandles">if set to <c>true</c> [b inherit handles].</param>
+        /// <param name="dwCreationFlags">The dw creation flags.</param>
+        /// <param name="lpEnvironment">The lp environment.</param>
+        /// <param name="lpCurrentDirectory">The lp current directory.</param>
+        /// <param name="lpStartupInfo">The lp startup info.</param>
+        /// <param name="lpProcessInformation">The lp process information.</param>
+        /// <returns>True if process is launcher otherwise false</returns>
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
+        private static extern bool CreateProcess(
+            string lpApplicationName,
+            string lpCommandLine,
+            ref SECURITY_ATTRIBUTES lpProcessAttributes,
+            ref SECURITY_ATTRIBUTES lpThreadAttributes,
+            bool bInheritHandles,
+            uint dwCreationFlags,
+            IntPtr lpEnvironment,
+            string lpCurrentDirectory,
+            [In] ref STARTUPINFO lpStartupInfo,
+            out PROCESS_INFORMATION lpProcessInformation);
+    }
+}
