@@ -32,5 +32,6 @@ public enum ConnectionStatus
     DoReconnect = 30001,
     ServiceNotReachable = 99999,
     Cancelled = 100000,
-    ApiOverloaded = 100001
+    ApiOverloaded = 100001,
+    Unknown = 100002
 }

@@ -1,7 +1,7 @@
 namespace ZentaVik.Communication
 {
 	using ZentaVik.VPNServices;
-	using ZalbeLio.Helpers;
+	using ZentaVik.VPNServices.Components;
 
 	public enum ConnectionLostOperation
 	{
@@ -31,7 +31,7 @@ namespace ZentaVik.Communication
 		public string ServerIp;
 		public string ServerName;
 		public int ServerPort;
-		public HelperFunctions.IpAddresssWithMask[] RoutingExceptions;
+		public IpAddressWithMask[] RoutingExceptions;
 		public VpnServerLastConnectionInfos()
 		{
 			// A new instance adds default routes unless a caller clears this.

@@ -19,7 +19,7 @@ namespace ZentaVik.VPNServices.Components
             {
                 using (var client = new TcpClient(serverIp.AddressFamily))
                 {
-                    using (Helpers.Helpers.CreateTimeoutScope(client, TimeSpan.FromMilliseconds(timeout)))
+                    using (ZalbeLio.Helpers.HelperFunctions.CreateTimeoutScope(client, TimeSpan.FromMilliseconds(timeout)))
                     {
                         var stopWatch = new System.Diagnostics.Stopwatch();
                         stopWatch.Reset();

@@ -1,0 +1,7 @@
+namespace ZalbeLio.Components.Log
+{
+    public enum OsType
+    {
+        windows
+    }
+}
