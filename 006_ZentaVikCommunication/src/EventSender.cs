@@ -576,7 +576,7 @@ namespace ZentaVik.Communication
             OnFunctionCallOk?.Invoke(this);
             return sResult;
         }
-        public void LockInternetConnectionOnConnectionLoose(ConnectionLostOperation doLockOperation)
+        public void LockInternetConnectionOnConnectionLoose(ZentaVik.VPNServices.ConnectionLostOperation doLockOperation)
         {
             try
             {

@@ -46,7 +46,7 @@ namespace ZentaVik.Communication
         string GetConnectionLog();
 
         [OperationContract]
-        void LockInternetConnectionOnConnectionLoose(ConnectionLostOperation doLockOperation);
+        void LockInternetConnectionOnConnectionLoose(ZentaVik.VPNServices.ConnectionLostOperation doLockOperation);
 
         [OperationContract]
         VpnServerLastConnectionInfos GetLastConnectionInfos();

@@ -16,10 +16,10 @@ namespace ZentaVik.Communication
 	}
 	public class VpnServerLastConnectionInfos
 	{
-		public ConnectionLostOperation ConnectionLost;
+		public ZentaVik.VPNServices.ConnectionLostOperation ConnectionLost;
 		public bool GuiHandlesDisconnects;
 		public bool SecureConnect;
-		public SecureConnectMode SecureConnectMode;
+		public ZentaVik.VPNServices.SecureConnectMode SecureConnectMode;
 		public string ApiServerBaseUrl;
 		public string ConnectionString;
 		public bool AddDefaultRoutes;
