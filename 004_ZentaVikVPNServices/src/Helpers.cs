@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using ZalbeLio.Helpers;
 using Microsoft.Win32;
 
-namespace ZentaVik.VPNServices
+namespace ZentaVik.VPNServices.Helpers
 {
     public static class Helpers
     {

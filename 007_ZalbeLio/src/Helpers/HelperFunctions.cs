@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Reflection;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using ZentaVik.VPNServices.Components;
@@ -18,6 +19,40 @@ namespace ZalbeLio.Helpers
         /// The folder of the running program; its tools and stand-ins lie beside it.
         /// </summary>
         public static string AppPath => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+
+        /// <summary>
+        /// The installation's data: beside the program.
+        /// </summary>
+        public static string DataPath => AppPath;
+
+        /// <summary>
+        /// The outside tools the program drives: beside the program.
+        /// </summary>
+        public static string ToolsPath => AppPath;
+
+        /// <summary>
+        /// True on Windows Vista (NT 6.0) and later; false on any other system.
+        /// </summary>
+        public static bool IsWinVistaOrGreater()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6;
+        }
+
+        /// <summary>
+        /// True on Windows 8 (NT 6.2) and later; false on any other system.
+        /// </summary>
+        public static bool IsWin8OrGreater()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2);
+        }
+
+        /// <summary>
+        /// True when the program runs with administrator rights.
+        /// </summary>
+        public static bool IsAdmin()
+        {
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
 
         /// <summary>
         /// The running program's file.
