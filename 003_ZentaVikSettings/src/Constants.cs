@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using ZentaVik.Communication.CommunicationTcp;
-using ZentaVik.VPNServices.Log;
 using Microsoft.Win32;
 using ZalbeLio.Helpers;
 using Encryption = ZalbeLio.Encryption.Encryption;

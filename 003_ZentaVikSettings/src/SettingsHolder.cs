@@ -11,11 +11,9 @@ using System.Xml.Serialization;
 using ZentaVik.Settings.Settings;
 using ZentaVik.Settings.SettingsItems;
 using ZentaVik.VPNServices;
-using ZentaVik.VPNServices.OpenVPN;
-using ZalbeLio.Enums;
+using ZalbeLio.Components.Log;
 using ZalbeLio.Helpers;
 using ZalbeLio.Settings;
-using ZalbeLio.Settings.Interface;
 
 namespace ZentaVik.Settings
 {
@@ -376,11 +374,11 @@ namespace ZentaVik.Settings
             LastAskedToUpdate = DateTime.MinValue;
 
             // Pre-Vista systems get Oef and no secure connect. Vista and later get Socks and
-            // SecureConnectMode.Default.
+            // SecureConnectMode.UnlockDuringConnection.
             ConnectionLostHandling = HelperFunctions.IsWinVistaOrGreater() ? ConnectionLostOperation.Socks : ConnectionLostOperation.Oef;
 
             SecureConnect = HelperFunctions.IsWinVistaOrGreater();
-            SecureConnectMode = HelperFunctions.IsWinVistaOrGreater() ? SecureConnectMode.Default : SecureConnectMode.None;
+            SecureConnectMode = HelperFunctions.IsWinVistaOrGreater() ? SecureConnectMode.UnlockDuringConnection : SecureConnectMode.None;
 
             Proxy_Port = 8080;
             OnPropertyChanged("Proxy_Port");
@@ -506,7 +504,7 @@ namespace ZentaVik.Settings
             // The installation date is set only once and survives later resets.
             if (InstallationDate == null) InstallationDate = DateTime.Now;
 
-            LogLevel = (int) Debuglog.LogLevel.Info;
+            LogLevel = (int) McBaseLogItem.DebugLevelType.Info;
 
             AppProtection = false;
             OnPropertyChanged("AppProtection");

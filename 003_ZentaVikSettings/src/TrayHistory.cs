@@ -38,10 +38,8 @@ namespace ZentaVik.Settings
                     var type = Type.GetType(ClassName);
                     if (type != null)
                     {
-                        // DeserializeObject is called via reflection to get a typed result. Its
-                        // IConvertible constraint makes MakeGenericMethod throw for types that
-                        // don't implement it. That exception, like any deserialization failure, is
-                        // caught, and null is returned.
+                        // DeserializeObject is called via reflection to get a typed result. Any
+                        // deserialization failure is caught, and null is returned.
                         return typeof(ObjectSerializer).
                             GetMethod("DeserializeObject").
                             MakeGenericMethod(type).
@@ -55,7 +53,7 @@ namespace ZentaVik.Settings
             return null;
         }
 
-        public static T DeserializeObject<T>(string aData) where T : IConvertible
+        public static T DeserializeObject<T>(string aData)
         {
             return JsonConvert.DeserializeObject<T>(aData);
         }

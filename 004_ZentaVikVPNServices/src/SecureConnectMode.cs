@@ -13,5 +13,10 @@ public enum SecureConnectMode
     /// <summary>
     /// During connection time only the physical network interface should be blocked.
     /// </summary>
-    UnlockOnlyInterface = 0x1
+    UnlockOnlyInterface = 0x1,
+
+    /// <summary>
+    /// No kill switch mode: secure connect is off (systems before Vista).
+    /// </summary>
+    None = 0x2
 }

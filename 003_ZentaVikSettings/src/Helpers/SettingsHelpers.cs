@@ -1,6 +1,5 @@
 using ZentaVik.Communication;
 using ZentaVik.RESTCommunicator.Classes;
-using ZentaVik.Settings.ServerTester;
 using ZentaVik.Settings.Settings;
 using ZentaVik.VPNServices;
 using ZalbeLio.Helpers;
