@@ -13,6 +13,7 @@ namespace Service
 	using System.IO;
 	using ZentaVik.VPNServices.Components;
 	using ZentaVik.VPNServices.Helpers;
+	using IpAddresssWithMask = ZentaVik.VPNServices.Components.IpAddressWithMask;
 
 	public class FirewallHelper
 	{
@@ -43,7 +44,7 @@ namespace Service
 		private bool _mV6Locked;
 
 		public FirewallHelper()
-			: this(Helpers.ToolsPath)
+			: this(HelperFunctions.ToolsPath)
 		{
 
 		}
@@ -101,7 +102,7 @@ namespace Service
 		/// </summary>
 		public bool CanPartialLockInternet()
 		{
-			return Helpers.IsWinVistaOrGreater();
+			return HelperFunctions.IsWinVistaOrGreater();
 		}
 
 		public async Task<bool> LockInternetConnection(IReadOnlyCollection<String> aExceptIpOrHostList)
@@ -207,7 +208,7 @@ namespace Service
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IPAddress> aIpExceptionList, bool lidUpdate = true)
 		{
-			var aIpExceptionListWithMask = Helpers.ConvertIpListToListWithMask(aIpExceptionList);
+			var aIpExceptionListWithMask = aIpExceptionList.Select(IpAddresssWithMask.IpAddressToIpAdressWithMask);
 
 			return await LockInternetConnection(aType, aIpExceptionListWithMask, lidUpdate);
 		}
@@ -345,12 +346,12 @@ namespace Service
 					if (ExceptionExists(aIp.ToString()) == false)
 					{
 						// differ between IPv6 and IPv4
-						if (aIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+						if (aIp.Ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
 						{
 							string aResult = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
 							{
 								FileName = _mHelperExe,
-								Arguments = string.Format("-addexceptionV6 -LID {0} -IP {1} -MASK 128", _mLidv6, aIp)
+								Arguments = string.Format("-addexceptionV6 -LID {0} -IP {1} -MASK 128", _mLidv6, aIp.Ip)
 							});
 
 							AddExceptionEntry(aIp.ToString(), LockType.LockIpv6, aResult);
@@ -360,7 +361,7 @@ namespace Service
 							string aResult = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
 							{
 								FileName = _mHelperExe,
-								Arguments = string.Format("-addexceptionV4 -LID {0} -IP {1} -MASK 255.255.255.255", _mLidv4, aIp)
+								Arguments = string.Format("-addexceptionV4 -LID {0} -IP {1} -MASK 255.255.255.255", _mLidv4, aIp.Ip)
 							});
 
 							AddExceptionEntry(aIp.ToString(), LockType.LockIpv4, aResult);

@@ -176,7 +176,7 @@ namespace ZentaVik.VPNServices
             return await LockInternetConnection(aType, ipList, lidUpdate);
         }
 
-        private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<HelperFunctions.IpAddresssWithMask> aIpExceptionList, bool lidUpdate = true)
+        private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<Components.IpAddressWithMask> aIpExceptionList, bool lidUpdate = true)
         {
             if (HelperFunctions.IsWinVistaOrGreater())
             {
@@ -225,11 +225,11 @@ namespace ZentaVik.VPNServices
             }
             // Before Vista, all network cards are disabled instead, so host exceptions do not
             // apply. The method still reports success.
-            Helpers.DisableAllNetworkCards(_mHelperPath);
+            Helpers.Helpers.DisableAllNetworkCards(_mHelperPath);
             return true;
         }
 
-        public bool AddException(HelperFunctions.IpAddresssWithMask ip)
+        public bool AddException(Components.IpAddressWithMask ip)
         {
             if (ip.Ip.AddressFamily == AddressFamily.InterNetworkV6)
             {
@@ -238,7 +238,7 @@ namespace ZentaVik.VPNServices
             return AddExceptionV4(ip);
         }
 
-        private bool AddExceptionV4(HelperFunctions.IpAddresssWithMask ip)
+        private bool AddExceptionV4(Components.IpAddressWithMask ip)
         {
             if (HelperFunctions.IsWinVistaOrGreater())
             {
@@ -257,7 +257,7 @@ namespace ZentaVik.VPNServices
             return false;
         }
 
-        private bool AddExceptionV6(HelperFunctions.IpAddresssWithMask ip)
+        private bool AddExceptionV6(Components.IpAddressWithMask ip)
         {
             if (HelperFunctions.IsWinVistaOrGreater())
             {
@@ -414,7 +414,7 @@ namespace ZentaVik.VPNServices
                 return true;
             }
             // Before Vista, unlocking means turning the network cards back on.
-            Helpers.EnableAllNetworkCards(_mHelperPath);
+            Helpers.Helpers.EnableAllNetworkCards(_mHelperPath);
             return true;
         }
         #endregion
