@@ -717,5 +717,77 @@ namespace ZentaVik.VPNServices.Helpers
                 Debug.WriteLine("DisableSmartNameResolution " + x.Message);
             }
         }
+
+        /// <summary>
+        /// Kills every running process of that file name and waits for it to end; when one was
+        /// closed, the callback runs once with the name and is awaited.
+        /// </summary>
+        public static async System.Threading.Tasks.Task CloseProcess(string processFileName, Func<string, System.Threading.Tasks.Task> onClosed = null)
+        {
+            var closed = false;
+            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processFileName)))
+            {
+                try
+                {
+                    process.Kill();
+                    process.WaitForExit(5000);
+                    closed = true;
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine("COULD NOT CLOSE " + processFileName + " " + ex.Message);
+                }
+            }
+            if (closed && onClosed != null)
+            {
+                await onClosed(processFileName);
+            }
+        }
+
+        /// <summary>
+        /// True when the handle is signaled within the timeout.
+        /// </summary>
+        public static System.Threading.Tasks.Task<bool> WaitOneAsync(System.Threading.WaitHandle handle, TimeSpan timeout)
+        {
+            return System.Threading.Tasks.Task.Run(() => handle.WaitOne(timeout));
+        }
+
+        /// <summary>
+        /// Completes when the process has exited; cancelled when the token is.
+        /// </summary>
+        public static System.Threading.Tasks.Task WaitForExitAsync(Process process, System.Threading.CancellationToken cancellationToken)
+        {
+            var exited = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            process.EnableRaisingEvents = true;
+            process.Exited += (sender, args) => exited.TrySetResult(true);
+            if (process.HasExited)
+            {
+                exited.TrySetResult(true);
+            }
+            cancellationToken.Register(() => exited.TrySetCanceled());
+            return exited.Task;
+        }
+
+        /// <summary>
+        /// A new unique file name with the extension in the temp folder; the empty file is made
+        /// only when create is true.
+        /// </summary>
+        public static string GetTempFile(string extension, bool create)
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + extension);
+            if (create)
+            {
+                File.Create(file).Dispose();
+            }
+            return file;
+        }
+
+        /// <summary>
+        /// The value as a double-quoted literal: backslashes and quotes inside are escaped.
+        /// </summary>
+        public static string ToLiteral(string value)
+        {
+            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
     }
 }

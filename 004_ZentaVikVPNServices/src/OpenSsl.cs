@@ -51,7 +51,7 @@ namespace ZentaVik.VPNServices
             };
             try
             {
-                Debug.Write(Helpers.Helpers.ExecuteProcessAndGetResult(process, false));
+                Debug.Write(ZalbeLio.Helpers.HelperFunctions.ExecuteProcessAndGetResult(process, false));
             }
             catch (Exception e)
             {

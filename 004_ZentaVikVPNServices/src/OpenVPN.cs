@@ -228,7 +228,7 @@ namespace ZentaVik.VPNServices
             string caCertificateBasePath,
             string connectionString,
             bool addDefaultRoutes,
-            IEnumerable<IpAddresssWithMask> routingExceptions,
+            IEnumerable<IpAddressWithMask> routingExceptions,
             ProxyServer proxy)
         {
             // Handlers are detached from the old process so its late output or exit cannot change

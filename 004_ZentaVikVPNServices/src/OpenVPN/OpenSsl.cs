@@ -64,7 +64,7 @@ namespace ZentaVik.VPNServices.OpenVPN
 
             try
             {
-                Debug.Write(ZentaVik.VPNServices.Helpers.Helpers.ExecuteProcessAndGetResult(processStartInfo, false));
+                Debug.Write(ZalbeLio.Helpers.HelperFunctions.ExecuteProcessAndGetResult(processStartInfo, false));
             }
             catch (Exception exception)
             {
