@@ -35,8 +35,7 @@ namespace ZentaVik.Tests
             var late = new Disposable();
             using (HelperFunctions.CreateTimeoutScope(late, TimeSpan.FromMilliseconds(50)))
             {
-                Thread.Sleep(400);
-                Assert.Equal(1, late.Disposed);
+                Assert.True(SpinWait.SpinUntil(() => late.Disposed == 1, 5000));
             }
         }
     }

@@ -77,7 +77,7 @@ namespace ZentaVik.Tests
         [Fact]
         public void AdapterDnsIsSetAndReadBack()
         {
-            Helpers.ChangeNsAndNotify(Tap, "127.0.0.53", "::1");
+            Assert.True(Helpers.ChangeNsAndNotify(Tap, "127.0.0.53", "::1"));
             Assert.Equal("127.0.0.53,::1", Helpers.GetNsForAdapter(Tap));
 
             Assert.False(Helpers.ChangeNsAndNotify(Tap, "err", "127.0.0.1"));
