@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace ZentaVik.VPNServices;
 
 /// <summary>
-/// Defines three types of protocols which are supported by the Dashboard.
+/// Defines the types of protocols which are supported by the Dashboard.
 /// </summary>
 public enum VpnConnectionType
 {
@@ -20,5 +20,10 @@ public enum VpnConnectionType
     /// <summary>
     /// WireGuard protocol.
     /// </summary>
-    [Description("WireGuard")] WireGuard
+    [Description("WireGuard")] WireGuard,
+
+    /// <summary>
+    /// L2TP over IPsec.
+    /// </summary>
+    [Description("L2TP")] L2TP
 }

@@ -92,13 +92,13 @@ namespace ZentaVik.Settings.Helpers
                     BaseServerTester tester;
                     switch (serverType)
                     {
-                        case VpnConnectionType.OpenVpn:
+                        case VpnConnectionType.OpenVPN:
                             tester = new OpenVpnTester(zentaVikCom);
                             break;
-                        case VpnConnectionType.L2Tp:
+                        case VpnConnectionType.L2TP:
                             tester = new L2TPTester(zentaVikCom);
                             break;
-                        case VpnConnectionType.Ikev2:
+                        case VpnConnectionType.IKEv2:
                             tester = new IKEv2Tester(zentaVikCom);
                             break;
                         default:
@@ -156,9 +156,9 @@ namespace ZentaVik.Settings.Helpers
             // requests are tested again, with the OpenVPN connection type directly.
             if (result.FastestServer == null || result.FastestServer.Ping >= 9999)
             {
-                if (serverType == VpnType.OpenVpn)
+                if (serverType == VpnType.OpenVPN)
                 {
-                    result = await GetReachableServerList(cgApiServerList, VpnConnectionType.OpenVpn, zentaVikCom);
+                    result = await GetReachableServerList(cgApiServerList, VpnConnectionType.OpenVPN, zentaVikCom);
                 }
             }
 

@@ -38,7 +38,7 @@ namespace ZentaVik.Settings.ServerTester
 			var ipVersion = await HelperFunctions.GetCurrentIpVersion().ConfigureAwait(false);
 			// Anything other than plain IPv4, including an unknown result, counts as possibly
 			// IPv6.
-			_maybeSupportsV6 = !(ipVersion == HelperFunctions.IpVersion.Ipv4);
+			_maybeSupportsV6 = !(ipVersion == IpVersion.IPv4);
 			_testedIpV6 = true;
 			return _maybeSupportsV6;
 		}

@@ -78,7 +78,7 @@ namespace ZentaVik.Settings.ServerTester
 			{
 
 
-				var connTester = (ZentaVik.VPNServices.Components.ConnectivityTester)Activator.CreateInstance(ConnectivityTester);
+				var connTester = (ZentaVik.VPNServices.ConnectivityTester)Activator.CreateInstance(ConnectivityTester);
 
 				var serverIp = useIpV6 ? aServerToConnectTo.IpV6 : aServerToConnectTo.Ip;
 				var connected = connTester.AsyncTestConnection(serverIp, Port, ServerTestPingTimeout);

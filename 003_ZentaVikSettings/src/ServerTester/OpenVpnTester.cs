@@ -7,7 +7,6 @@ using ZentaVik.RESTCommunicator.Classes;
 using ZentaVik.Settings.Helpers;
 using ZentaVik.VPNServices;
 using ZentaVik.VPNServices.Components;
-using ZentaVik.VPNServices.OpenVPN;
 using ZalbeLio.Helpers;
 
 namespace ZentaVik.Settings.ServerTester
@@ -161,7 +160,7 @@ namespace ZentaVik.Settings.ServerTester
 		/// </summary>
 		private Task<ServerTestResult> GetServerPortPing(CgApiServer aServerToConnectTo, CgApiConfiguration config, bool useIpV6, EventSender zentaVikCom)
 		{
-			if (SettingsHolder.Settings.Proxy_Type == (ProxyServerType.noProxy))
+			if (SettingsHolder.Settings.Proxy_Type == (ProxyServerType.None))
 			{
 				if (config != null)
 				{
@@ -208,11 +207,11 @@ namespace ZentaVik.Settings.ServerTester
 							if (config.Type.Equals("openvpn", StringComparison.InvariantCultureIgnoreCase) ||
 							config.Type.Equals("openvpn6", StringComparison.InvariantCultureIgnoreCase))
 							{
-								connTester = new UdpOpenVpnConnectivityTester();
+								connTester = new ZentaVik.VPNServices.Components.UdpConnectivityTester();
 							}
 							else
 							{
-								connTester = new TcpOpenVpnConnectivityTester();
+								connTester = new ZentaVik.VPNServices.Components.TcpConnectivityTester();
 							}
 
 							var serverIp = useIpV6 ? aServerToConnectTo.IpV6 : aServerToConnectTo.Ip;

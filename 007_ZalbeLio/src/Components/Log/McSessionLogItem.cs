@@ -22,7 +22,7 @@ namespace ZalbeLio.Components.Log
 
         public void AddEntry(McSerializedItem entry)
         {
-            var typeName = entry.GetType().Name;
+            var typeName = entry.ClassName;
 
             KeyValuePair<string, List<McSerializedItem>>? keyPair = null;
             foreach (var keyValuePair in EventTypes)
