@@ -38,6 +38,19 @@ namespace ZalbeLio.Helpers
             return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6;
         }
 
+        public static Version GetOsVersion()
+        {
+            return Environment.OSVersion.Version;
+        }
+
+        /// <summary>
+        /// The local path of an assembly's location, which may be given as a file URI.
+        /// </summary>
+        public static string GetPathFromAssemblyFile(string aAssemblyLocation)
+        {
+            return new Uri(aAssemblyLocation).LocalPath;
+        }
+
         /// <summary>
         /// True on Windows 8 (NT 6.2) and later; false on any other system.
         /// </summary>
