@@ -186,7 +186,7 @@ namespace Service
             }
         }
 
-        private static void ChangeNameServer(string adapter, string ns1, string ns2)
+        private static bool ChangeNameServer(string adapter, string ns1, string ns2)
         {
             lock (OriginalNameServers)
             {
@@ -195,7 +195,7 @@ namespace Service
                     OriginalNameServers[adapter] = NetHelpers.GetNsForAdapter(adapter);
                 }
             }
-            NetHelpers.ChangeNsAndNotify(adapter, ns1, ns2);
+            return NetHelpers.ChangeNsAndNotify(adapter, ns1, ns2);
         }
 
         private static void AddLogEntry(McBaseLogItem entry)
@@ -377,8 +377,7 @@ namespace Service
 
         public bool ChangeNameServerForAdapter(NameServerChangeParams nsParams)
         {
-            ChangeNameServer(nsParams.AdapterNameToChange, nsParams.NameServer1, nsParams.NameServer2);
-            return true;
+            return ChangeNameServer(nsParams.AdapterNameToChange, nsParams.NameServer1, nsParams.NameServer2);
         }
 
         public void RevertAllNameServerChanges()
