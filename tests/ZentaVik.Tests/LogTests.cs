@@ -9,7 +9,7 @@ using ZentaVik.Settings.Helpers;
 namespace ZentaVik.Tests
 {
     /// <summary>
-    /// Job 9 (logging): the debug log reaches the debug line and the service; log items collect
+    /// Logging: the debug log reaches the debug line and the service; log items collect
     /// into sessions.
     /// </summary>
     [Collection("DebugLogHelper")]

@@ -6,7 +6,7 @@ using ZalbeLio.Helpers;
 namespace ZentaVik.Tests
 {
     /// <summary>
-    /// Job 8: both OpenSsl classes drive Debian's openssl, reached as openssl.exe in the tool folder.
+    /// OpenSSL: both OpenSsl classes drive Debian's openssl, reached as openssl.exe in the tool folder.
     /// </summary>
     public class OpenSslTests
     {

@@ -18,7 +18,7 @@ using CommandSanitizeHelpers = ZentaVik.VPNServices.OpenVPN.CommandSanitizeHelpe
 namespace ZentaVik.Tests
 {
     /// <summary>
-    /// Job 3: the OpenVPN engine drives the openvpn.exe stand-in of its bin folder (out/OpenVPN).
+    /// The OpenVPN engine drives the openvpn.exe stand-in of its bin folder (out/OpenVPN).
     /// </summary>
     public class OpenVpnTests : IDisposable
     {

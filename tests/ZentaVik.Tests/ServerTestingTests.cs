@@ -20,7 +20,8 @@ namespace ZentaVik.Tests
     /// <summary>
     /// Starts the stand-ins: the servers' responder (near answers on 127.0.0.1 and ::1 after 70 ms,
     /// far only on 127.0.0.1 after 400 ms, IKE on 127.0.0.1:500) and the API, which knows far's
-    /// configurations.
+    /// configurations. Gives the machine an IPv6 address of its own (a veth pair with a
+    /// documentation address), so the testers probe IPv6 first.
     /// </summary>
     public sealed class ServerStandIns : IDisposable
     {
@@ -32,6 +33,7 @@ namespace ZentaVik.Tests
             // The testers block pool threads while they wait for a probe; with as few threads as
             // this machine's cores, the probes' replies would wait for new threads.
             ThreadPool.SetMinThreads(32, 32);
+            Ip("link add zv-v6 type veth peer name zv-v6p", "link set zv-v6 up", "link set zv-v6p up", "-6 addr add 2001:db8::5/64 dev zv-v6 nodad");
             var data = Path.Combine(HelperFunctions.AppPath, "test-servers.json");
             File.WriteAllText(data, "[{\"Name\":\"far\",\"Ip\":\"127.0.0.1\",\"Configurations\":[{\"Type\":\"openvpn\",\"Port\":47294,\"PortRange\":\"\"}]}]");
             Start("ServerResponder.exe", "udp/127.0.0.1/47194/70 udp/::1/47194/70 tcp/127.0.0.1/47443/70 tcp/::1/47443/70 " +
@@ -47,7 +49,14 @@ namespace ZentaVik.Tests
             Assert.Equal("ready", process.StandardOutput.ReadLine());
         }
 
-        public void Dispose() => _processes.ForEach(p => p.Kill());
+        private static void Ip(params string[] commands) =>
+            Array.ForEach(commands, command => HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("ip", command)));
+
+        public void Dispose()
+        {
+            _processes.ForEach(p => p.Kill());
+            Ip("link del zv-v6");
+        }
     }
 
     /// <summary>
@@ -83,7 +92,7 @@ namespace ZentaVik.Tests
     }
 
     /// <summary>
-    /// Job 6: the server testers pick the fastest reachable server on this machine.
+    /// Server testing: the server testers pick the fastest reachable server on this machine.
     /// </summary>
     [Collection("DebugLogHelper")]
     public class ServerTestingTests : IClassFixture<ServerStandIns>
@@ -185,6 +194,25 @@ namespace ZentaVik.Tests
 
             Assert.Equal(("127.0.0.1", 500, "IPSec", VpnConnectionType.IKEv2), (ikev2.Ip, ikev2.Port, ikev2.Configuration.Type, ikev2.VpnType));
             Assert.Equal(("127.0.0.1", 500, "L2TP", VpnConnectionType.L2TP), (l2tp.Ip, l2tp.Port, l2tp.Configuration.Type, l2tp.VpnType));
+        }
+
+        [Fact]
+        public void WithoutIPv6BeyondLoopbackOnlyIPv4IsProbed()
+        {
+            // A network namespace of its own has only loopback, whose ::1 answers first.
+            var script = Path.Combine(Path.GetTempPath(), "zv-ipv4-only.sh");
+            File.WriteAllText(script, "ip link set lo up\n" +
+                "coproc R { exec mono ServerResponder.exe udp/127.0.0.1/47594/70 udp/::1/47594/10; }\n" +
+                "read -u ${R[0]} ready\n" +
+                "csharp -r:ZentaVik.Core.dll -e 'ZentaVik.Settings.SettingsHolder.Settings.PreferTcp = false; ZentaVik.Settings.SettingsHolder.Settings.RandomPort = false;\n" +
+                "print(ZentaVik.Settings.Helpers.ServerHelpers.GetFastestServer(new ZentaVik.RESTCommunicator.Classes.CgApiServer { Name = \"v4\", Ip = \"127.0.0.1\", IpV6 = \"::1\",\n" +
+                "Configurations = new[] { new ZentaVik.RESTCommunicator.Classes.CgApiConfiguration { Type = \"openvpn\", Port = 47594, PortRange = \"\" } } }, ZentaVik.VPNServices.VpnType.OpenVPN, null).Result.Ip);'\n" +
+                "kill $R_PID\n");
+
+            var output = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("unshare", "-n bash " + script) { WorkingDirectory = HelperFunctions.AppPath });
+
+            File.Delete(script);
+            Assert.Equal("127.0.0.1", output.Trim());
         }
 
         [Fact]

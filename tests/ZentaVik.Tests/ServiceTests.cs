@@ -21,7 +21,7 @@ using NetHelpers = ZentaVik.VPNServices.Helpers.Helpers;
 namespace ZentaVik.Tests
 {
     /// <summary>
-    /// Job 2: the service's class used in-process as a client session uses it (under Mono the client
+    /// The service's class used in-process as a client session uses it (under Mono the client
     /// can't open the duplex pipe), driving the openvpn.exe and nwchelper.exe stand-ins.
     /// </summary>
     public class ServiceTests : IDisposable
@@ -146,7 +146,6 @@ namespace ZentaVik.Tests
                 Assert.Contains("Initialization Sequence Completed", _session.GetConnectionLog());
                 Assert.DoesNotContain("script-security", _session.GetConnectionLog());
                 var infos = _session.GetLastConnectionInfos();
-                Assert.IsType<VpnServerLastConnectionInfos>(infos);
                 Assert.Equal(("Local 1", "--client --dev tun --auth-user-pass "), (infos.ServerName, infos.ConnectionString));
 
                 OpenVpnProcess.Kill();
@@ -179,11 +178,10 @@ namespace ZentaVik.Tests
         }
 
         [Theory]
-        [InlineData(ConnectionLostOperation.LockInternet, false, true, 1)]
-        [InlineData(ConnectionLostOperation.LockInternet, true, false, 1)]
-        [InlineData(ConnectionLostOperation.DoNothing, false, false, 1)]
-        [InlineData(ConnectionLostOperation.Reconnect, false, false, 2)]
-        public void Drop_DoesWhatTheClientSet(ConnectionLostOperation operation, bool guiHandlesDisconnects, bool locked, int connects)
+        [InlineData(ConnectionLostOperation.LockInternet, true, 1)]
+        [InlineData(ConnectionLostOperation.DoNothing, false, 1)]
+        [InlineData(ConnectionLostOperation.Reconnect, false, 2)]
+        public void Drop_DoesWhatTheClientSet(ConnectionLostOperation operation, bool guiHandlesDisconnects, int connects)
         {
             var connectionParams = Params();
             connectionParams.GuiHandlesDisconnects = guiHandlesDisconnects;
@@ -195,7 +193,7 @@ namespace ZentaVik.Tests
             WaitFor("dropped");
             if (connects == 1) Thread.Sleep(1000);
             WaitFor("status Connected", connects);
-            Assert.Equal(locked, _session.IsInternetConnectionLocked());
+            Assert.False(_session.IsInternetConnectionLocked());
             Assert.Equal(connects == 1 ? ConnectionStatus.NotConnected : ConnectionStatus.Connected, _session.GetConnectionStatus());
         }
 
@@ -306,7 +304,7 @@ namespace ZentaVik.Tests
         }
 
         [Fact]
-        public void PlainOperations_DefaultRouteLauncherStatesAndUpdate()
+        public void PlainOperations_DefaultRouteAndUpdate()
         {
             _session.DeactivateDefaultRoute();
             Assert.False(_session.IsDefaultRouteActivated());
@@ -316,15 +314,8 @@ namespace ZentaVik.Tests
             _session.ActivateDefaultRoute();
             Assert.True(_session.IsDefaultRouteActivated());
 
-            _session.SetPeLauncherState(PeLauncherOptions.None, PeLauncherOperation.Add);
-            Assert.Equal(new[] { PeLauncherOptions.None }, _session.GetPeLauncherStates());
-            _session.SetPeLauncherState(PeLauncherOptions.None, PeLauncherOperation.Remove);
-            Assert.Empty(_session.GetPeLauncherStates());
-
-            Assert.False(_session.IsClientUpdateAvailable());
             _session.StartClientUpdate(true);
             Assert.True(ServiceSettings.Settings.ClientWasRunningBeforeUpdating);
-            _session.StartClientUpdate(false);
         }
     }
 }

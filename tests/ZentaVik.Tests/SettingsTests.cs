@@ -14,7 +14,7 @@ using ZentaVik.VPNServices;
 namespace ZentaVik.Tests
 {
     /// <summary>
-    /// Job 7: the client's settings in the registry (as root: CurrentUser under ~/.mono/registry,
+    /// The client's settings in the registry (as root: CurrentUser under ~/.mono/registry,
     /// LocalMachine under /etc/mono/registry).
     /// </summary>
     public class SettingsTests

@@ -1,5 +1,6 @@
 using ZentaVik.Communication;
 using ZentaVik.RESTCommunicator.Classes;
+using ZentaVik.Settings.ServerTester;
 using ZentaVik.Settings.Settings;
 using ZentaVik.VPNServices;
 using ZalbeLio.Helpers;

@@ -121,13 +121,14 @@ namespace ZalbeLio.Helpers
         }
 
         /// <summary>
-        /// IPv6 when an active network interface has an IPv6 address beyond link-local, else IPv4.
+        /// IPv6 when an active network interface other than loopback has an IPv6 address beyond
+        /// link-local, else IPv4.
         /// </summary>
         public static Task<IpVersion> GetCurrentIpVersion()
         {
             return Task.Run(() =>
                 NetworkInterface.GetAllNetworkInterfaces()
-                    .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                    .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     .SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)
                     .Any(unicast => unicast.Address.AddressFamily == AddressFamily.InterNetworkV6 && !unicast.Address.IsIPv6LinkLocal)
                     ? IpVersion.IPv6
