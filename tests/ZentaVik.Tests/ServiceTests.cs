@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
@@ -22,7 +23,7 @@ namespace ZentaVik.Tests
 {
     /// <summary>
     /// The service's class used in-process as a client session uses it (under Mono the client
-    /// can't open the duplex pipe), driving the openvpn.exe and nwchelper.exe stand-ins.
+    /// can't open the duplex pipe), driving the openvpn.exe and FirewallHelper.exe stand-ins.
     /// </summary>
     public class ServiceTests : IDisposable
     {
@@ -85,11 +86,11 @@ namespace ZentaVik.Tests
 
         private static Process OpenVpnProcess => (Process)typeof(OpenVpn).GetField("_mOpenVpnEx", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZentaVikService.Vpn);
 
-        private static string[] DisabledCards()
-        {
-            var state = Path.Combine(HelperFunctions.ToolsPath, "nwchelper.state");
-            return File.Exists(state) ? File.ReadAllLines(state) : new string[0];
-        }
+        /// <summary>
+        /// The firewall tool's layers (their kind) and filters (what they do), without their ids.
+        /// </summary>
+        private static string[] FirewallRules() =>
+            FirewallTests.FirewallState().Select(line => string.Join(" ", line.Split(' ').Skip(line.StartsWith("layer ") ? 2 : 3))).ToArray();
 
         private int Count(string call) => _client.Calls.Count(c => c.StartsWith(call));
 
@@ -138,7 +139,10 @@ namespace ZentaVik.Tests
                 Assert.Equal(("Local 1", "Loopland", "127.0.0.1"), (connected.ServerName, connected.ServerCountry, connected.ServerIp));
                 Assert.Equal(ConnectionStatus.Connected, _session.GetConnectionStatus());
                 Assert.True(_session.IsInternetConnectionLocked());
-                Assert.NotEmpty(DisabledCards());
+                // Locked with the server's exception and the port blocks; the TAP adapter let through.
+                var tapIndex = NetworkInterface.GetAllNetworkInterfaces().Single(a => a.Name == tap).GetIPProperties().GetIPv4Properties().Index;
+                var locked = new[] { "lockV4", "permitV4 127.0.0.1/255.255.255.255", "lockV6", "empty", "blockport 25", "blockport 465", "permitIFV4 " + tapIndex, "permitIFV6 " + tapIndex };
+                Assert.Equal(locked, FirewallRules());
                 Assert.Equal("127.0.0.53", NetHelpers.GetNsForAdapter(tap));
 
                 // openvpn's lines reached the client and the log; the option off the allow list never reached openvpn.
@@ -151,12 +155,12 @@ namespace ZentaVik.Tests
                 OpenVpnProcess.Kill();
                 WaitFor("dropped");
                 Assert.True(_session.IsInternetConnectionLocked());
-                Assert.NotEmpty(DisabledCards());
+                Assert.Equal(locked, FirewallRules());
 
                 _session.DisconnectFromVpnServer(true);
                 Assert.Equal(ConnectionStatus.NotConnected, _client.Statuses.Last().CurrentConnectionStatus);
                 Assert.False(_session.IsInternetConnectionLocked());
-                Assert.Empty(DisabledCards());
+                Assert.Empty(FirewallRules());
                 Assert.Equal(string.Empty, NetHelpers.GetNsForAdapter(tap));
             }
             finally
@@ -202,21 +206,21 @@ namespace ZentaVik.Tests
         {
             _session.LockInternetConnection();
             Assert.True(_session.IsInternetConnectionLocked());
-            Assert.NotEmpty(DisabledCards());
+            Assert.Equal(new[] { "lockV4", "lockV6" }, FirewallRules());
             _session.DisconnectFromVpnServer(false);
             Assert.True(_session.IsInternetConnectionLocked());
-            Assert.NotEmpty(DisabledCards());
+            Assert.Equal(new[] { "lockV4", "lockV6" }, FirewallRules());
             Assert.Empty(_client.Statuses);
 
             _session.DisconnectFromVpnServer(true);
             Assert.False(_session.IsInternetConnectionLocked());
-            Assert.Empty(DisabledCards());
+            Assert.Empty(FirewallRules());
             Assert.Equal(ConnectionStatus.NotConnected, _client.Statuses.Single().CurrentConnectionStatus);
 
             _session.LockInternetConnection();
             _session.UnlockInternetConnection();
             Assert.False(_session.IsInternetConnectionLocked());
-            Assert.Empty(DisabledCards());
+            Assert.Empty(FirewallRules());
         }
 
         [Fact]

@@ -101,8 +101,8 @@ namespace ZentaVik.Tests
                 Assert.Equal(1450, settings.TapMtu);
                 Assert.Equal("ask", settings.ProfileWifi.HotspotProtection);
                 Assert.Equal("minimum", settings.ProfileCustom.SelectedServer);
-                Assert.Equal(ConnectionLostOperation.Oef, settings.ConnectionLostHandling);
-                Assert.Equal(SecureConnectMode.None, settings.SecureConnectMode);
+                Assert.Equal((ConnectionLostOperation.Socks, true, SecureConnectMode.UnlockDuringConnection),
+                    (settings.ConnectionLostHandling, settings.SecureConnect, settings.SecureConnectMode));
                 Assert.Equal(Channel.Live, settings.ReleaseChannel);
                 Assert.Empty(settings.TrayHistory);
                 Assert.Equal(installed, settings.InstallationDate);

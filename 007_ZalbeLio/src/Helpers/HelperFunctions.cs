@@ -31,11 +31,13 @@ namespace ZalbeLio.Helpers
         public static string ToolsPath => AppPath;
 
         /// <summary>
-        /// True on Windows Vista (NT 6.0) and later; false on any other system.
+        /// True on Windows Vista (NT 6.0) and later, and off Windows (under Mono), where the tools the
+        /// program reaches stand in for those of a current Windows.
         /// </summary>
         public static bool IsWinVistaOrGreater()
         {
-            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6;
+            var os = Environment.OSVersion;
+            return os.Platform == PlatformID.Win32NT ? os.Version.Major >= 6 : os.Platform == PlatformID.Unix || os.Platform == PlatformID.MacOSX;
         }
 
         public static Version GetOsVersion()
