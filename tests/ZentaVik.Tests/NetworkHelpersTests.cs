@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -27,7 +26,7 @@ namespace ZentaVik.Tests
 
         public NetworkHelpersTests()
         {
-            IpCommand("tuntap add dev " + Tap + " mode tap");
+            TestTools.IpCommand("tuntap add dev " + Tap + " mode tap");
             using (var key = Registry.LocalMachine.CreateSubKey(ClassKey))
             {
                 key.SetValue("NetCfgInstanceId", Tap);
@@ -40,12 +39,10 @@ namespace ZentaVik.Tests
 
         public void Dispose()
         {
-            IpCommand("tuntap del dev " + Tap + " mode tap");
+            TestTools.IpCommand("tuntap del dev " + Tap + " mode tap");
             Registry.LocalMachine.DeleteSubKeyTree(ClassKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(TcpipKey, false);
         }
-
-        private static void IpCommand(string arguments) => HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("ip", arguments));
 
         private static string State(string tool)
         {

@@ -33,7 +33,8 @@ namespace ZentaVik.Tests
             // The testers block pool threads while they wait for a probe; with as few threads as
             // this machine's cores, the probes' replies would wait for new threads.
             ThreadPool.SetMinThreads(32, 32);
-            Ip("link add zv-v6 type veth peer name zv-v6p", "link set zv-v6 up", "link set zv-v6p up", "-6 addr add 2001:db8::5/64 dev zv-v6 nodad");
+            Array.ForEach(new[] { "link add zv-v6 type veth peer name zv-v6p", "link set zv-v6 up", "link set zv-v6p up", "-6 addr add 2001:db8::5/64 dev zv-v6 nodad" },
+                TestTools.IpCommand);
             var data = Path.Combine(HelperFunctions.AppPath, "test-servers.json");
             File.WriteAllText(data, "[{\"Name\":\"far\",\"Ip\":\"127.0.0.1\",\"Configurations\":[{\"Type\":\"openvpn\",\"Port\":47294,\"PortRange\":\"\"}]}]");
             Start("ServerResponder.exe", "udp/127.0.0.1/47194/70 udp/::1/47194/70 tcp/127.0.0.1/47443/70 tcp/::1/47443/70 " +
@@ -49,13 +50,10 @@ namespace ZentaVik.Tests
             Assert.Equal("ready", process.StandardOutput.ReadLine());
         }
 
-        private static void Ip(params string[] commands) =>
-            Array.ForEach(commands, command => HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("ip", command)));
-
         public void Dispose()
         {
             _processes.ForEach(p => p.Kill());
-            Ip("link del zv-v6");
+            TestTools.IpCommand("link del zv-v6");
         }
     }
 

@@ -100,8 +100,6 @@ namespace ZentaVik.Tests
             Assert.Equal(count, Count(call));
         }
 
-        private static void IpCommand(string arguments) => HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("ip", arguments));
-
         [Fact]
         public void Host_ListensOnTheClientsPipeUntilStopped()
         {
@@ -122,7 +120,7 @@ namespace ZentaVik.Tests
         public void Session_ConnectsBehindTheKillSwitch_DropKeepsTheLock_DisconnectUnlocks()
         {
             const string tap = "TAP-Win-svc";
-            IpCommand("tuntap add dev " + tap + " mode tap");
+            TestTools.IpCommand("tuntap add dev " + tap + " mode tap");
             Registry.LocalMachine.CreateSubKey(Interfaces + tap).Close();
             try
             {
@@ -165,7 +163,7 @@ namespace ZentaVik.Tests
             }
             finally
             {
-                IpCommand("tuntap del dev " + tap + " mode tap");
+                TestTools.IpCommand("tuntap del dev " + tap + " mode tap");
                 Registry.LocalMachine.DeleteSubKeyTree(Interfaces + tap, false);
             }
         }

@@ -13,6 +13,11 @@ namespace ZentaVik.Tests
         public static bool IsRoot => Environment.UserName == "root";
 
         /// <summary>
+        /// Runs Linux' ip command (as root) with the given arguments.
+        /// </summary>
+        public static void IpCommand(string arguments) => HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo("ip", arguments));
+
+        /// <summary>
         /// Runs a program of the output folder under Mono, as the given user when one is named,
         /// and returns all it and its children wrote.
         /// </summary>
