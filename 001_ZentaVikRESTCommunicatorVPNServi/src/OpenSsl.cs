@@ -91,10 +91,10 @@ namespace ZentaVik.RESTCommunicator.VPNServices
             string baseDir = Path.GetFullPath(string.IsNullOrEmpty(_keyOutDir) ? "." : _keyOutDir)
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // A user name that resolves outside the key folder (for example one holding ".." or a
-            // rooted path) gets no files and the result is ".req" alone.
+            // rooted path) gets no files and an empty result.
             if (!Path.GetFullPath(keyFileOut).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
-                return res + ".req";
+                return res;
             }
             bool crtCreated = await
                 ExecOpenSsl(string.Format(@"req -subj ""{2}"" -config ""{1}"" -nodes -newkey rsa:2048 -keyout ""{0}"" -out ""{3}""",
@@ -102,10 +102,10 @@ namespace ZentaVik.RESTCommunicator.VPNServices
                     EscapeQuoted("/C=RO/CN=" + userName), EscapeQuoted(keyFileOut + ".req")));
             if (crtCreated)
             {
-                res = keyFileOut;
+                res = keyFileOut + ".req";
             }
-            // On failure res is empty, so callers receive ".req" rather than an empty string.
-            return res + ".req";
+            // On failure res is empty.
+            return res;
         }
 
         private static string EscapeQuoted(string value)

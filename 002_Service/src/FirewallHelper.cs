@@ -83,10 +83,10 @@ namespace Service
 		private string GetLayerId(string aCommandString)
 		{
 			// IndexOf returns -1 when "-LID " is absent, so startIndex becomes 4 and the check
-			// fails. The id runs up to the first carriage return or the end, so "OK -LID
-			// 42\r\n..." gives "42".
+			// fails; a match at the start gives 5. The id runs up to the first carriage return or
+			// the end, so "OK -LID 42\r\n..." gives "42".
 			int startIndex = aCommandString.IndexOf("-LID ", StringComparison.InvariantCultureIgnoreCase) + 5;
-			if (startIndex > 5)
+			if (startIndex >= 5)
 			{
 				int length = aCommandString.IndexOf("\r", startIndex, StringComparison.InvariantCultureIgnoreCase);
 				length = length == -1 ? aCommandString.Length : length;
@@ -236,8 +236,9 @@ namespace Service
 
 				if (aV4Result.Contains("ERR: STATUSCODE IS"))
 				{
-
+					// Without its layer the family is not locked, so the next lock tries again.
 					Debug.WriteLine("FH ERR:" + aV4Result);
+					return false;
 				}
 
 
@@ -262,8 +263,11 @@ namespace Service
 
 				foreach (IpAddresssWithMask ip in aIpExceptionList)
 				{
-					// Add Exceptions
-					await AddException(ip.ToString());
+					// Add Exceptions, each family's to its own layer
+					if ((ip.Ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) == (aType == LockType.LockIpv6))
+					{
+						await AddException(ip.ToString());
+					}
 				}
 
 				return true;
@@ -437,6 +441,11 @@ namespace Service
 			{
 				_mV6Locked = false;
 				_mLidv6 = string.Empty;
+			}
+
+			if (aLockType == LockType.LockAll || aLockType == LockType.LockPort)
+			{
+				_mPortLid = string.Empty;
 			}
 
 			// Pre-Vista there are no rule entries; unlocking re-enables every adapter instead.

@@ -81,10 +81,10 @@ namespace ZentaVik.VPNServices
         private string GetLayerId(String aCommandString)
         {
             // +5 skips past "-LID ". With no match, IndexOf gives -1 and lidStart becomes 4, which
-            // fails the check below. Example: in "ok -LID 7a\r\n" the match is at 3, lidStart is
+            // fails the check below; a match at the start gives 5. Example: in "ok -LID 7a\r\n" the match is at 3, lidStart is
             // 8, and the text up to '\r' gives "7a".
             var lidStart = aCommandString.IndexOf("-LID ", StringComparison.InvariantCultureIgnoreCase) + 5;
-            if (lidStart > 5)
+            if (lidStart >= 5)
             {
                 var lidEnd = aCommandString.IndexOf("\r", lidStart, StringComparison.InvariantCultureIgnoreCase);
                 // Without a '\r', the id runs to the end of the output.
@@ -194,7 +194,9 @@ namespace ZentaVik.VPNServices
                 var result = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo { FileName = _mHelperExe, Arguments = "-" + option });
                 if (result.Contains("ERR: STATUSCODE IS"))
                 {
+                    // Without its layer the family is not locked, so the next lock tries again.
                     Debug.WriteLine("FH ERR:" + result);
+                    return false;
                 }
                 var lines = result.Split(new[] { '\n' });
                 // With lidUpdate false, the stored layer id is kept and the new output is only
@@ -216,8 +218,8 @@ namespace ZentaVik.VPNServices
                 }
 
                 // Exceptions are added after the layer id is stored, because every exception
-                // command needs that id.
-                foreach (var exception in aIpExceptionList)
+                // command needs that id; each family's layer takes its own addresses.
+                foreach (var exception in aIpExceptionList.Where(ip => (ip.Ip.AddressFamily == AddressFamily.InterNetworkV6) == (aType == LockType.LockIpv6)))
                 {
                     await AddException(exception.ToString());
                 }
@@ -370,6 +372,10 @@ namespace ZentaVik.VPNServices
             {
                 _mV6Locked = false;
                 _mLidv6 = string.Empty;
+            }
+            if (aLockType == LockType.LockAll || aLockType == LockType.LockPort)
+            {
+                _mPortLid = string.Empty;
             }
 
             if (HelperFunctions.IsWinVistaOrGreater())

@@ -15,7 +15,7 @@ namespace ZentaVik.VPNServices.Helpers
         private static readonly Random Mrnd = new Random();
 
         [DllImport("dhcpcsvc.dll", CharSet = CharSet.Auto)]
-        static extern long DhcpNotifyConfigChange(string lpwszServerName, string lpwszAdapterName, bool bNewIpAddress, int dwIpIndex, long dwIpAddress, long dwSubNetMask, int nDhcpAction);
+        static extern int DhcpNotifyConfigChange(string lpwszServerName, string lpwszAdapterName, bool bNewIpAddress, int dwIpIndex, int dwIpAddress, int dwSubNetMask, int nDhcpAction);
 
         /// <summary>
         /// Double quotes are removed so a name can't end the quoted argument that netsh receives;
@@ -122,14 +122,16 @@ namespace ZentaVik.VPNServices.Helpers
                                         // catch logs it and the search moves on to the next
                                         // adapter, so the method returns false rather than
                                         // throwing.
-                                        var version = new Version(regKey.GetValue("DriverVersion", String.Empty).ToString());
+                                        var driverVersion = regKey.GetValue("DriverVersion", String.Empty).ToString();
                                         regKey.Close();
-                                        return version.CompareTo(minVersion) >= 0;
+                                        return new Version(driverVersion).CompareTo(minVersion) >= 0;
                                     }
 
                                     regKey.Close();
                                 }
                             }
+                            // The key of the last pass, or the class key when it has no subkeys.
+                            regKey?.Close();
                         }
                     }
                     catch (Exception x)
@@ -183,8 +185,7 @@ namespace ZentaVik.VPNServices.Helpers
                                     if (regKey.GetValue("NetCfgInstanceId", "NaN").ToString().Equals(adapter.Id, StringComparison.CurrentCultureIgnoreCase) && regKey.GetValue("MediaStatus", "999").ToString() == "0")
                                     {
                                         retStatus = MediaStatus.ApplicationControlled;
-                                        // On a match, break leaves the subkey loop with this key
-                                        // still open.
+                                        regKey.Close();
                                         break;
                                     }
 
@@ -659,14 +660,14 @@ namespace ZentaVik.VPNServices.Helpers
                     try
                     {
                         regKey.SetValue("NameServer", nSString);
-                        // The adapter name is passed on as given, so the notification names the
-                        // same adapter the caller named.
-                        DhcpNotifyConfigChange(null, adapterName, false, 0, 0, 0, 0);
+                        // The notification names the adapter by its Id, the name of the key that
+                        // was written, also when the caller named its connection.
+                        DhcpNotifyConfigChange(null, regKey.Name.Substring(regKey.Name.LastIndexOf('\\') + 1), false, 0, 0, 0, 0);
                     }
                     catch
                     {
-                        // A failed write or notification returns false and leaves the key
-                        // unclosed.
+                        // A failed write or notification returns false.
+                        regKey.Close();
                         return false;
                     }
 

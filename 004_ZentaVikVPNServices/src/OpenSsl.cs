@@ -8,7 +8,7 @@ namespace ZentaVik.VPNServices
 {
     public class OpenSsl
     {
-        private const int MKeyStrengh = 1024;
+        private const int MKeyStrengh = 2048;
         private const string MOpenSslConfig = "openssl.txt";
         private readonly string _mKeyOutDir;
         private readonly string _mOpenSslBinDir;
@@ -65,7 +65,7 @@ namespace ZentaVik.VPNServices
         public string CreateDiffieHellmanKeyFile()
         {
             string dhFilePath = string.Empty;
-            // With a strength of 1024 this gives "dh1024.pem" in the output folder.
+            // With a strength of 2048 this gives "dh2048.pem" in the output folder.
             string dhFile = Path.Combine(_mKeyOutDir, $"dh{MKeyStrengh}.pem");
             if (ExecOpenSsl($"dhparam -out \"{dhFile}\" {MKeyStrengh}"))
             {
@@ -84,19 +84,18 @@ namespace ZentaVik.VPNServices
             if (!IsInsideKeyOutDir(certIdPath))
             {
                 Debug.WriteLine("INVALID USER NAME FOR CERT REQUEST");
-                // On any failure the result is just ".csr" with no folder or name, the same as
-                // when openssl fails below.
-                return certId + ".csr";
+                // On any failure the result is empty, the same as when openssl fails below.
+                return certId;
             }
 
             string subject = "/C=DE/O=ZentaVik VPN/OU=ZentaVik/CN=" + EscapeSubjectValue(userName);
             if (ExecOpenSsl(
                 $"req -days 3650 -nodes -new -keyout {QuoteArgument(certIdPath + ".key")} -out {QuoteArgument(certIdPath + ".csr")} -config {QuoteArgument(_mOpenSslConfigFile)} -batch -subj {QuoteArgument(subject)}"))
             {
-                certId = certIdPath;
+                certId = certIdPath + ".csr";
             }
 
-            return certId + ".csr";
+            return certId;
         }
 
         private bool IsInsideKeyOutDir(string path)

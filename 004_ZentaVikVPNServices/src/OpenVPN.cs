@@ -247,7 +247,7 @@ namespace ZentaVik.VPNServices
             var openEvent = OpenEvent(UnEventPermissions, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
-                var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
+                using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
                 arEvent.Set();
                 // Setting the event and then polling it drains any earlier quit signal. Each time
                 // it is still signaled within 100 ms, it is reset and checked again, so the new
@@ -401,7 +401,7 @@ namespace ZentaVik.VPNServices
             var openEvent = OpenEvent(UnEventPermissions, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
-                var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
+                using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
                 arEvent.Set();
             }
             if (_mOpenVpnEx != null)
@@ -411,10 +411,9 @@ namespace ZentaVik.VPNServices
                     if (!_mOpenVpnEx.HasExited)
                     {
 
-                        // The returned task is not awaited, so the HasExited check below runs at
-                        // once rather than after the 30 second timeout.
+                        // openvpn gets 30 seconds to quit on the event; after that it is killed.
                         var cancelSource = new CancellationTokenSource(30 * 1000);
-                        Helpers.Helpers.WaitForExitAsync(_mOpenVpnEx, cancelSource.Token);
+                        await Helpers.Helpers.WaitForExitAsync(_mOpenVpnEx, cancelSource.Token).ContinueWith(wait => wait.IsCanceled);
 
                         if (!_mOpenVpnEx.HasExited)
                         {
@@ -854,10 +853,7 @@ namespace ZentaVik.VPNServices
                     OnDebugDataAvailable?.Invoke("MANAGEMENT EX GLOBAL: " + ex.Message);
                 }
             }
-            if (mManagementSocket.Connected)
-            {
-                mManagementSocket.Close();
-            }
+            mManagementSocket.Close();
         }
 
         private async Task Management_HandleState(string line)

@@ -79,12 +79,18 @@ namespace ZentaVik.Communication
         /// Builds a fresh factory and channel, then subscribes to notifications. It never throws,
         /// because every exception is caught and mapped to an event or the log, so
         /// TestAndReInitPipe and the retry blocks can call it freely. On failure, the fields keep
-        /// whatever was assigned before the failing step.
+        /// whatever was assigned before the failing step. A factory from before is aborted first,
+        /// with its channel, and without starting a reconnect.
         /// </summary>
         private void InitPipe()
         {
             try
             {
+                if (_mPipeFactory != null)
+                {
+                    _mPipeFactory.Closed -= _mPipeFactory_Closed;
+                    _mPipeFactory.Abort();
+                }
                 string endpointAddress = String.Format("{0}/{1}", "net.pipe://localhost/ZentaVik6ServicePipe", _mPipeName);
                 EndpointAddress epAddress = new EndpointAddress(endpointAddress);
                 NetNamedPipeBinding netPipeBinding = new NetNamedPipeBinding();
@@ -177,15 +183,15 @@ namespace ZentaVik.Communication
         }
 
         /// <summary>
-        /// Reconnects only when the factory is not open or no channel exists. A faulted channel
-        /// under an opened factory passes this test, which is why some calls below retry once after
-        /// a failure.
+        /// Reconnects when the factory or the channel is not open, or no channel exists. The pipe
+        /// can still close before the call that follows, which is why some calls below retry once
+        /// after a failure.
         /// </summary>
         private void TestAndReInitPipe()
         {
             try
             {
-                if (_mPipeFactory.State != CommunicationState.Opened || _mProxy == null)
+                if (_mPipeFactory.State != CommunicationState.Opened || _mProxy == null || ((ICommunicationObject)_mProxy).State != CommunicationState.Opened)
                 {
                     InitPipe();
                 }
@@ -241,14 +247,13 @@ namespace ZentaVik.Communication
                 //Try in case that the pipe was closed between TestAndReInitPipe and the actual call 
                 try
                 {
-                    // Any exception here, including a fault sent back by the service, leads to a
-                    // reconnect and a second call, so the service may receive the connect request
-                    // twice.
+                    // A failure of the pipe leads to a reconnect and a second call. A fault sent back
+                    // by the service or a timeout does not, since the service may have connected.
                     result = _mProxy.ConnectToVpnServer(connectionParams);
                     OnFunctionCallOk?.Invoke(this);
                     return result;
                 }
-                catch
+                catch (Exception e) when (!(e is FaultException || e is TimeoutException))
                 {
                     // InitPipe never throws, so a failure of the second call below goes to the
                     // typed handlers.
@@ -289,8 +294,7 @@ namespace ZentaVik.Communication
             return result;
         }
         /// <summary>
-        /// Same retry pattern as ConnectToVpnServer, so the disconnect may reach the service twice
-        /// when the first attempt fails on the service side.
+        /// Same retry pattern as ConnectToVpnServer.
         /// </summary>
         public bool DisconnectFromVpnServer(bool doUnlockAndFireEvent)
         {
@@ -306,7 +310,7 @@ namespace ZentaVik.Communication
                     OnFunctionCallOk?.Invoke(this);
                     return result;
                 }
-                catch
+                catch (Exception e) when (!(e is FaultException || e is TimeoutException))
                 {
                     InitPipe();
                 }
@@ -468,6 +472,11 @@ namespace ZentaVik.Communication
             catch (EndpointNotFoundException)
             {
 
+                OnServiceNotReachable?.Invoke(this);
+                return;
+            }
+            catch (ProtocolException)
+            {
                 OnServiceNotReachable?.Invoke(this);
                 return;
             }

@@ -11,8 +11,9 @@
 #define ERROR_SUCCESS 0
 #define ERROR_INVALID_PARAMETER 87
 
-long DhcpNotifyConfigChange(const char *serverName, const char *adapterName, int newIpAddress,
-                            int ipIndex, long ipAddress, long subnetMask, int dhcpAction)
+unsigned int DhcpNotifyConfigChange(const char *serverName, const char *adapterName, int newIpAddress,
+                                    unsigned int ipIndex, unsigned int ipAddress, unsigned int subnetMask,
+                                    int dhcpAction)
 {
     (void)serverName;
     (void)newIpAddress;

@@ -21,13 +21,13 @@ namespace ZentaVik.Tests
             string Call(string method, params object[] args) => (string)openSslType.GetMethod(method).Invoke(openSsl, args);
             try
             {
-                Assert.Equal(Path.Combine(keys, "dh1024.pem"), Call("CreateDiffieHellmanKeyFile"));
-                Assert.Contains("BEGIN DH PARAMETERS", File.ReadAllText(Path.Combine(keys, "dh1024.pem")));
+                Assert.Equal(Path.Combine(keys, "dh2048.pem"), Call("CreateDiffieHellmanKeyFile"));
+                Assert.Contains("DH Parameters: (2048 bit)", HelperFunctions.ExecuteProcessAndGetResult("openssl", $"dhparam -in \"{keys}/dh2048.pem\" -noout -text", true));
                 Assert.Equal(Path.Combine(keys, "alice.csr"), Call("CreateUserCertRequest", "alice"));
                 Assert.Contains("PRIVATE KEY", File.ReadAllText(Path.Combine(keys, "alice.key")));
                 Assert.Contains("CN = alice", HelperFunctions.ExecuteProcessAndGetResult("openssl", $"req -in \"{keys}/alice.csr\" -noout -subject", true));
 
-                Assert.Equal(".csr", Call("CreateUserCertRequest", "../x"));
+                Assert.Equal(string.Empty, Call("CreateUserCertRequest", "../x"));
                 Assert.Empty(Directory.GetFiles(root));
             }
             finally

@@ -77,7 +77,11 @@ namespace ZentaVik.Tests
             Assert.True(match.Success, commandLine);
             Assert.Equal(new[] { "pu", "pp" }, File.ReadAllLines(match.Groups[1].Value));
 
-            _vpn.DisconnectFromVpnServer().Wait();
+            // openvpn gets its time to quit (here it is ended from outside) before it would be killed.
+            var disconnect = _vpn.DisconnectFromVpnServer();
+            Assert.False(disconnect.Wait(1000));
+            ((Process)typeof(OpenVpn).GetField("_mOpenVpnEx", Private).GetValue(_vpn)).Kill();
+            Assert.True(disconnect.Wait(5000));
             WaitFor("OnDisconnected");
             Assert.Equal(ConnectionStatus.NotConnected, _vpn.ConnectStatus);
             Assert.False(File.Exists(match.Groups[1].Value));
@@ -174,6 +178,7 @@ namespace ZentaVik.Tests
             Assert.Equal("--client --dev tun --proto udp",
                 CommandSanitizeHelpers.RemoveNonWhitelistedCommands("--client --dev tun --script-security 2 --up x.sh --proto udp"));
             Assert.Equal("--dev tun ", CommandSanitizeHelpers.RemoveNonWhitelistedCommands("--dev tun\n--route-up x"));
+            Assert.Equal(string.Empty, CommandSanitizeHelpers.RemoveNonWhitelistedCommands("script-security 2"));
         }
     }
 }

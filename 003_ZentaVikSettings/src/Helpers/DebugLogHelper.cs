@@ -13,14 +13,16 @@ namespace ZentaVik.Settings.Helpers
 
 		public void Info(string info, EventSender zentaVikCom)
 		{
-			// BaseEvent is shared, so concurrent Info calls can overwrite each other's text before
-			// it is serialized.
-			BaseEvent.Info = info;
-			McSerializedItem mcLogItem = new McSerializedItem();
-			mcLogItem.SetItem(BaseEvent);
-			HelperFunctions.DebugLine(BaseEvent.ToString());
-			// Always written to the debug line; sent to the event sender only when one is given.
-			zentaVikCom?.AddToDebugLog(mcLogItem.GetJsonRepresentation());
+			// BaseEvent is shared, so one Info call at a time sets and serializes its text.
+			lock (BaseEvent)
+			{
+				BaseEvent.Info = info;
+				McSerializedItem mcLogItem = new McSerializedItem();
+				mcLogItem.SetItem(BaseEvent);
+				HelperFunctions.DebugLine(BaseEvent.ToString());
+				// Always written to the debug line; sent to the event sender only when one is given.
+				zentaVikCom?.AddToDebugLog(mcLogItem.GetJsonRepresentation());
+			}
 		}
 
 		static DebugLogHelper()

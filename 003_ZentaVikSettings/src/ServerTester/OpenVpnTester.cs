@@ -65,7 +65,7 @@ namespace ZentaVik.Settings.ServerTester
 
 					foreach (var aServer in server.Configurations)
 					{
-						if (aServer.Type.Equals(alternativeProt, StringComparison.InvariantCultureIgnoreCase))
+						if (string.Equals(aServer?.Type, alternativeProt, StringComparison.InvariantCultureIgnoreCase))
 						{
 							alternativeConfig = aServer;
 							break;

@@ -35,7 +35,7 @@ public class IpAddressWithMask
                 throw new Exception("Not a valid subnet descriptor (e.g. /24)");
             }
 
-            if (bitsToLeftShift > 32)
+            if (bitsToLeftShift > 32 || bitsToLeftShift < 0)
             {
                 throw new Exception("CIDR out of range");
             }

@@ -35,9 +35,9 @@ namespace ZentaVik.VPNServices.Components
                             await clientStream.WriteAsync(sendBytes, 0, sendBytes.Length);
                             var recieveBytes = new byte[1];
                             // Blocking read of one byte; the timeout scope is what bounds this
-                            // wait, and any single byte counts as a reply.
-                            clientStream.Read(recieveBytes, 0, 1);
-                            return stopWatch.ElapsedMilliseconds;
+                            // wait, and any single byte counts as a reply. A connection closed
+                            // without one counts as unreachable.
+                            return clientStream.Read(recieveBytes, 0, 1) == 1 ? stopWatch.ElapsedMilliseconds : 9999;
 
                         }
                         // A stream that cannot both read and write counts as unreachable.

@@ -144,8 +144,8 @@ namespace ZentaVik.VPNServices.OpenVPN
                 }
             }
             // Rejoins the kept segments with "--". For example, "", "dev tun " joins back to
-            // "--dev tun ".
-            return splittedCommands.Aggregate((i, j) => i + "--" + j);
+            // "--dev tun "; with no segment left the result is empty.
+            return string.Join("--", splittedCommands);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace ZentaVik.VPNServices.OpenVPN
 {
     public class OpenSsl
     {
-        const int MKeyStrengh = 1024;
+        const int MKeyStrengh = 2048;
         const string MOpenSslConfig = "openssl.txt";
 
         private readonly string _mKeyOutDir;
@@ -78,7 +78,7 @@ namespace ZentaVik.VPNServices.OpenVPN
         public string CreateDiffieHellmanKeyFile()
         {
             var keyFile = string.Empty;
-            // With a strength of 1024, the file is named "dh1024.pem", and the same number is
+            // With a strength of 2048, the file is named "dh2048.pem", and the same number is
             // passed as the prime length in bits.
             var diffieHellmanKeyFile = Path.Combine(_mKeyOutDir, string.Format("dh{0}.pem", MKeyStrengh));
 
@@ -104,10 +104,10 @@ namespace ZentaVik.VPNServices.OpenVPN
                     @"req -days 3650 -nodes -new -keyout ""{0}.key"" -out ""{0}.csr"" -config ""{1}"" -batch -subj ""/C=DE/O=ZentaVik VPN/OU=ZentaVik/CN={2}""",
                     basePath, _mOpenSslConfigFile, safeUserName)))
             {
-                result = basePath;
+                result = basePath + ".csr";
             }
 
-            return result + ".csr";
+            return result;
         }
 
         private bool IsInsideKeyOutDir(string path)

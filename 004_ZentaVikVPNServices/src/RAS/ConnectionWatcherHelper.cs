@@ -67,6 +67,7 @@ namespace ZentaVik.VPNServices.RAS
 
             // Kill the process.
             _monitoringProcess.Kill();
+            _monitoringProcess.Dispose();
             _monitoringProcess = null;
         }
 

@@ -39,8 +39,8 @@ namespace ZentaVik.FilterApi.Api
 
         static ApiCallDelegates()
         {
-            // The choice follows the OS bitness, not the bitness of the running process.
-            var type = Helper.Is64BitOs() ? typeof (X64) : typeof (X86);
+            // The choice follows the bitness of the running process, not the OS bitness.
+            var type = Environment.Is64BitProcess ? typeof (X64) : typeof (X86);
 
             var fields = typeof (ApiCallDelegates).GetFields(
                 System.Reflection.BindingFlags.Static |

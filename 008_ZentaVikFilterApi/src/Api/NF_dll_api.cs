@@ -241,10 +241,9 @@ namespace ZentaVik.FilterApi.Api
         /// </summary>
         static PfCallDelegates()
         {
-            // This runs once, on first use of the class. The binding follows the operating
-            // system's bitness as reported by Helper.Is64BitOs(), and every field is bound against
-            // the same class.
-            var dllType = Helper.Is64BitOs() ? typeof(PFx64) : typeof(PFx86);
+            // This runs once, on first use of the class. The binding follows the bitness of the
+            // running process, and every field is bound against the same class.
+            var dllType = Environment.Is64BitProcess ? typeof(PFx64) : typeof(PFx86);
 
             // Every static field of this class is treated as a delegate slot. A field that is not
             // a delegate type fails CreateDelegate and stays unset.

@@ -62,20 +62,25 @@ namespace ZentaVik.FilterApi.AppFilter {
         }
 
         /// <summary>
-        /// UDP is decided at socket creation rather than at connect request. The returned flag is
-        /// discarded, so the verdict is applied per datagram in udpSend.
+        /// UDP is decided at socket creation rather than at connect request. A Block verdict is
+        /// queued as a Block entry, so the verdict is applied per datagram in udpSend.
         /// </summary>
         public void udpCreated(ulong id, NF_UDP_CONN_INFO pConnInfo)
         {
             // While closed or paused, no event is queued, so udpSend finds no entry and every
             // datagram goes out.
             if (!this.Closed && !this.Paused) {
-                this.HandleConnectionRequest(id, pConnInfo.processId, new NF_UDP_CONN_INFO?(pConnInfo), null);
+                if (this.HandleConnectionRequest(id, pConnInfo.processId, new NF_UDP_CONN_INFO?(pConnInfo), null) == NF_FILTERING_FLAG.NF_BLOCK)
+                    lock (AppFilterEventArgs)
+                        AppFilterEventArgs.TryAdd(GetConnectionDictionaryEntry(id, true), new AppFilterEventArg() { EndpointId = id, Pid = pConnInfo.processId, UdpConnInfo = pConnInfo,
+                            ProcessName = NFAPI.nf_getProcessName(pConnInfo.processId).GetOnlyProcessName(), Protocol = Protocol.Udp, ActionType = ActionType.Block, IsUdp = true });
             }
         }
 
         public void udpClosed(ulong id, NF_UDP_CONN_INFO pConnInfo)
         {
+            lock (AppFilterEventArgs)
+                AppFilterEventArgs.TryRemove(GetConnectionDictionaryEntry(id, true), out _);
         }
 
         public void udpReceive(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options, int optionsLen)
@@ -103,9 +108,10 @@ namespace ZentaVik.FilterApi.AppFilter {
                         }
                         //  udp wait only one action
                         AppFilterEventArg eventArg;
-                        // The entry is removed after the first datagram whatever the verdict.
-                        // Later datagrams on the same id find no entry and are sent.
-                        AppFilterEventArgs.TryRemove(GetConnectionDictionaryEntry(id, true), out eventArg);
+                        // The entry is removed after the first datagram unless it is a Block
+                        // verdict, kept until the socket closes. Datagrams with no entry are sent.
+                        if (arg.ActionType != ActionType.Block)
+                            AppFilterEventArgs.TryRemove(GetConnectionDictionaryEntry(id, true), out eventArg);
                     }
                 }
             }
@@ -192,9 +198,9 @@ namespace ZentaVik.FilterApi.AppFilter {
                     e => {
                         if (e.Value.ProcessName.Equals(appFilterEventArg.ProcessName, StringComparison.InvariantCultureIgnoreCase)) {
                             if (e.Value.Pid == processId)
-                                foundProcessesWithSamePid.AddLast(e.Value);
+                                lock (foundProcessesWithSamePid) foundProcessesWithSamePid.AddLast(e.Value);
                             else
-                                foundProcessesWithDifferentPid.AddLast(e.Value);
+                                lock (foundProcessesWithDifferentPid) foundProcessesWithDifferentPid.AddLast(e.Value);
                         }
                     }
                 );
@@ -376,7 +382,7 @@ namespace ZentaVik.FilterApi.AppFilter {
                     Parallel.ForEach(AppFilterEventArgs,
                         e => {
                             if (processName.Equals(e.Value.ProcessName, StringComparison.InvariantCultureIgnoreCase) && e.Value.Pid != pId) {
-                                foundProcessesWithDifferentPid.AddLast(e.Value);
+                                lock (foundProcessesWithDifferentPid) foundProcessesWithDifferentPid.AddLast(e.Value);
                             }
                         });
                 }
@@ -397,7 +403,8 @@ namespace ZentaVik.FilterApi.AppFilter {
                     Pid = pId,
                     ProcessName = processName
                 };
-                AppRules.AddLast(newRule);
+                lock (AppRules)
+                    AppRules.AddLast(newRule);
                 if (action != ActionType.Ask)
                     RemoveEventsForRule(newRule);
             }
@@ -467,10 +474,9 @@ namespace ZentaVik.FilterApi.AppFilter {
             var listOfKeys = new LinkedList<String>();
             lock (AppFilterEventArgs) {
                 Parallel.ForEach(AppFilterEventArgs, x => {
-                    // The rule name is lower-cased but the event name is not, so events only match
-                    // when the process name is already lower case.
-                    if (x.Value.ProcessName.Equals(rule.ProcessName.ToLower()))
-                        listOfKeys.AddLast(x.Key);
+                    // Names are compared ignoring case, whatever the case of either name.
+                    if (x.Value.ProcessName.Equals(rule.ProcessName, StringComparison.InvariantCultureIgnoreCase))
+                        lock (listOfKeys) listOfKeys.AddLast(x.Key);
                 });
                 Parallel.ForEach(listOfKeys, x => {
                         AppFilterEventArg o;
@@ -491,8 +497,8 @@ namespace ZentaVik.FilterApi.AppFilter {
                     if (item.Value.Protocol != Protocol.Tcp)
                         return;
                     NF_TCP_CONN_INFO connectionInfo = item.Value.TcpConnInfo;
-                    ApiCallDelegates.nf_completeTCPConnectRequest(item.Value.EndpointId, ref connectionInfo);
                     connectionInfo.filteringFlag = (uint) NF_FILTERING_FLAG.NF_ALLOW;
+                    ApiCallDelegates.nf_completeTCPConnectRequest(item.Value.EndpointId, ref connectionInfo);
                     ApiCallDelegates.nf_tcpClose(item.Value.EndpointId);
                 });
                 AppFilterEventArgs.Clear();

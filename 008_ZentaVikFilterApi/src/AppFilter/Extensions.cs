@@ -78,7 +78,7 @@ namespace ZentaVik.FilterApi.AppFilter {
         /// <returns></returns>
         public static string GetHostname(this byte[] byteAddr)
         {
-            return byteAddr.GetAddress().GetHostname();
+            return byteAddr.GetAddress()?.GetHostname() ?? string.Empty;
         }
         /// <summary>
         /// IpAddress to hostname (203.0.113.123 to host.example)
@@ -97,10 +97,10 @@ namespace ZentaVik.FilterApi.AppFilter {
         /// <returns>site1 or empty</returns>
         public static string GetHostname(this string ipAddress)
         {
-            // Text after the last colon is treated as a port and dropped.
+            // Text after the only colon is treated as a port and dropped; an IPv6 address is kept whole.
             var index = ipAddress.LastIndexOf(':');
             var onlyIpAddress = ipAddress;
-            if (index > 0)
+            if (index > 0 && ipAddress.IndexOf(':') == index)
             {
                 onlyIpAddress = ipAddress.Substring(0, index);
             }
@@ -156,9 +156,8 @@ namespace ZentaVik.FilterApi.AppFilter {
             var ret = string.Empty;
             try
             {
-                // A null address from GetAddress throws NullReferenceException, which this handler
-                // does not catch.
-                ret = pConnInfo.remoteAddress.GetAddress().ToString();
+                // A null address from GetAddress, e.g. for IPv6, leaves the empty string.
+                ret = pConnInfo.remoteAddress.GetAddress()?.ToString() ?? ret;
             }
             catch (SocketException)
             {
@@ -171,7 +170,7 @@ namespace ZentaVik.FilterApi.AppFilter {
             var ret = string.Empty;
             try
             {
-                ret = pConnInfo.remoteAddress.GetAddress().ToString();
+                ret = pConnInfo.remoteAddress.GetAddress()?.ToString() ?? ret;
             }
             catch (SocketException)
             {
@@ -186,7 +185,7 @@ namespace ZentaVik.FilterApi.AppFilter {
             {
                 // The UDP overload reads the local address, unlike the TCP and request overloads,
                 // which read the remote one.
-                ret = pConnInfo.localAddress.GetAddress().ToString();
+                ret = pConnInfo.localAddress.GetAddress()?.ToString() ?? ret;
             }
             catch (SocketException)
             {

@@ -9,12 +9,10 @@ namespace ZentaVik.FilterApi.AppFilterInterface
     public class AppRule
     {
         /// <summary>
-        /// IgnorePatternWhitespace means spaces in ProcessName are not matched, so the pattern "my
-        /// app" matches "myapp".
+        /// Spaces in ProcessName are matched literally, so the pattern "my app" matches "my app".
         /// </summary>
         private const RegexOptions RegexOptions = System.Text.RegularExpressions.RegexOptions.IgnoreCase
-                                                  | System.Text.RegularExpressions.RegexOptions.Compiled
-                                                  | System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace;
+                                                  | System.Text.RegularExpressions.RegexOptions.Compiled;
 
         private Regex _processRegex;
 

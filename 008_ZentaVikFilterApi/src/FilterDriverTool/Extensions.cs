@@ -78,7 +78,7 @@ namespace ZentaVik.FilterApi.FilterDriverTool
 
         public static string GetHostname(this byte[] byteAddr)
         {
-            return byteAddr.GetAddress().GetHostname();
+            return byteAddr.GetAddress()?.GetHostname() ?? string.Empty;
         }
 
         public static string GetHostname(this IPAddress ipaddress)
@@ -87,14 +87,14 @@ namespace ZentaVik.FilterApi.FilterDriverTool
         }
 
         /// <summary>
-        /// Any ":port" suffix is dropped before the reverse lookup; on any failure or empty result
-        /// an empty string is returned.
+        /// A ":port" suffix after the only colon is dropped before the reverse lookup; on any failure
+        /// or empty result an empty string is returned.
         /// </summary>
         public static string GetHostname(this string ipAddress)
         {
             int colon = ipAddress.LastIndexOf(':');
             var displayAddress = ipAddress;
-            if (colon > 0)
+            if (colon > 0 && ipAddress.IndexOf(':') == colon)
             {
                 displayAddress = ipAddress.Substring(0, colon);
             }

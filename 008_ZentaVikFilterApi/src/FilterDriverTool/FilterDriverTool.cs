@@ -18,9 +18,11 @@ namespace ZentaVik.FilterApi.FilterDriverTool
 
     public sealed class FilterDriverTool
     {
-        private const string RegSubkey = @"SYSTEM\ControlSet001\Services";
+        private const string RegSubkey = @"SYSTEM\CurrentControlSet\Services";
 
         private readonly string _fullDriverPath;
+
+        private static readonly object DriverLock = new object();
 
         /// <summary>
         /// Gets or sets the name of the new driver.
@@ -119,9 +121,11 @@ namespace ZentaVik.FilterApi.FilterDriverTool
         /// <returns></returns>
         public bool UnInstallDriver(string fileName)
         {
-            // Environment.SystemDirectory is used here rather than sysnative, so under a 32-bit
-            // process on 64-bit Windows this path can differ from the one InstallDriver wrote.
-            var destDriverPath = $@"{Environment.SystemDirectory}\drivers\{fileName}";
+            // As in InstallDriver, a 32-bit process on 64-bit Windows uses sysnative to reach the
+            // real system32 instead of being redirected to SysWOW64.
+            var sysDir = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess
+                ? Path.Combine(Environment.ExpandEnvironmentVariables("%windir%"), "sysnative") : Environment.SystemDirectory;
+            var destDriverPath = $@"{sysDir}\drivers\{fileName}";
             if (!File.Exists(destDriverPath))
                 return false;
             try
@@ -167,9 +171,8 @@ namespace ZentaVik.FilterApi.FilterDriverTool
 
             var nfSTatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
-                using (var mtx = new Mutex())
+                lock (DriverLock)
                 {
-                    mtx.WaitOne();
                     nfSTatus = ApiCallDelegates.nf_registerDriver(registrationName);
                 }
 
@@ -193,9 +196,8 @@ namespace ZentaVik.FilterApi.FilterDriverTool
 
             var nfSTatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
-                using (var mtx = new Mutex())
+                lock (DriverLock)
                 {
-                    mtx.WaitOne();
                     nfSTatus = ApiCallDelegates.nf_unRegisterDriver(registrationName);
                 }
 
@@ -212,8 +214,8 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             var driverNameNoExtention = Path.GetFileNameWithoutExtension(driverName);
             var subkey = $@"{RegSubkey}\{driverNameNoExtention}";
 
-            // The key is read from ControlSet001 directly, not CurrentControlSet.
-            var key = Registry.LocalMachine.OpenSubKey(subkey, false);
+            // The key is read from CurrentControlSet, the active control set.
+            using var key = Registry.LocalMachine.OpenSubKey(subkey, false);
             if (key == null)
                 return false;
 

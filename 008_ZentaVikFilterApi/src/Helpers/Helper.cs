@@ -245,7 +245,8 @@ namespace ZentaVik.FilterApi.Helpers
                         continue;
                     }
 
-                    returnValues.AddRange(SearchRegistryForValue(aValueName, tmpKey));
+                    using (tmpKey)
+                        returnValues.AddRange(SearchRegistryForValue(aValueName, tmpKey));
                 }
             }
 

@@ -27,7 +27,7 @@ namespace ZentaVik.FilterApi.Helpers {
                 int maskc;
                 if (!int.TryParse(items[1], out maskc))
                     throw new Exception("Not a valid subnet descriptor (e.g. /24)");
-                if (maskc > 32)
+                if (maskc > 32 || maskc < 0)
                     throw new Exception("CIDR out of range");
                 var shiftn = 32 - maskc;
                 var maskn = 0xffffffff;

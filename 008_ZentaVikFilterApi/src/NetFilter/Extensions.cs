@@ -102,11 +102,11 @@ namespace ZentaVik.FilterApi.NetFilter
 		/// <returns></returns>
 		public static string GetHostname(this string ipAddress)
 		{
-			// Any trailing ":port" is cut off before parsing; a string with no colon is parsed
-			// whole.
+			// A trailing ":port" after the only colon is cut off before parsing; a string with no
+			// colon, or an IPv6 address, is parsed whole.
 			var ind = ipAddress.LastIndexOf(':');
 			string strRealIp = ipAddress;
-			if (ind > 0) {
+			if (ind > 0 && ipAddress.IndexOf(':') == ind) {
 				strRealIp = ipAddress.Substring(0, ind);
 			}
 			string strHost = string.Empty;
@@ -144,7 +144,7 @@ namespace ZentaVik.FilterApi.NetFilter
 		{
 			string strIpAddress = string.Empty;
 			try {
-				strIpAddress = pConnInfo.remoteAddress.GetAddress().ToString();
+				strIpAddress = pConnInfo.remoteAddress.GetAddress()?.ToString() ?? strIpAddress;
 			} catch (SocketException) {
 			}
 			return strIpAddress;

@@ -23,15 +23,16 @@ namespace ZentaVik.FilterApi.NetFilter
             if (Closed) return;
             var strIp = pConnInfo.GetIpAddress();
             var hostname = strIp.GetHostname();
-            if (ApiCallDelegates.nf_tcpIsProxy((uint)id) || AllowUrls.Any(x => x.UrlName.Contains(hostname)))
+            if (ApiCallDelegates.nf_tcpIsProxy((uint)id) || (hostname.Length > 0 && AllowUrls.Any(x => x.UrlName.Contains(hostname))))
             {
                 pConnInfo.filteringFlag = (uint)NF_FilteringFlag.NF_NONE;
                 ApiCallDelegates.nf_completeTCPConnectRequest(id, ref pConnInfo);
             }
         }
 
-        public void tcpClosed(ulong id, NF_TCP_CONN_INFO pConnInfo)
+        public override void tcpClosed(ulong id, NF_TCP_CONN_INFO pConnInfo)
         {
+            CurrentConnInfo.TryRemove(id, out _);
         }
 
         public void tcpReceive(ulong id, IntPtr buf, int len)

@@ -28,7 +28,7 @@ namespace ZentaVik.FilterApi.NetFilter
                     PF_OpTarget.OT_LAST,
                     PF_FilterType.FT_NONE);
 
-                CurrentConnInfo = pConnInfo;
+                CurrentConnInfo[id] = pConnInfo;
             }
         }
 
@@ -55,8 +55,9 @@ namespace ZentaVik.FilterApi.NetFilter
                 catch (Exception) { /* ignored */}
             }
 
-            if (isFiltered) return;
-            PFAPI.pf_postObject(id, ref newPfObject);
+            if (!isFiltered)
+                PFAPI.pf_postObject(id, ref newPfObject);
+            newPfObject.free();
         }
 
         public override PF_DATA_PART_CHECK_RESULT dataPartAvailable(ulong id, ref PFObject pObject)
@@ -107,7 +108,7 @@ namespace ZentaVik.FilterApi.NetFilter
             var arg = new UrlFilterEventArg
             {
                 EndpointId = id, 
-                TcpConnInfo = CurrentConnInfo, 
+                TcpConnInfo = CurrentConnInfo.TryGetValue(id, out var connInfo) ? connInfo : default, 
                 PfObject = pObject, Host = GetHttpUrl(pObject).ToLower(), 
                 IsHandled = false, 
                 IsFired = false
@@ -128,7 +129,7 @@ namespace ZentaVik.FilterApi.NetFilter
                 UrlFilterEventArgs.Add(arg);
                 isFiltered = true;
             }
-            if (IsUrlInRules(url, AskUrls, out rule))
+            else if (IsUrlInRules(url, AskUrls, out rule))
             {
                 // warning location
                 arg.RedirectTo = RedirectAskUri.ToString();
@@ -151,7 +152,7 @@ namespace ZentaVik.FilterApi.NetFilter
             var arg = new UrlFilterEventArg
             {
                 EndpointId = id, 
-                TcpConnInfo = CurrentConnInfo, 
+                TcpConnInfo = CurrentConnInfo.TryGetValue(id, out var connInfo) ? connInfo : default, 
                 PfObject = pObject, 
                 Host = url, 
                 ActionType = rule.ActionType, 
@@ -188,7 +189,7 @@ namespace ZentaVik.FilterApi.NetFilter
         {
             var originUrl = uri.OriginalString;
             var lstIndexOf = originUrl.LastIndexOf('/');
-            var mainUrl = lstIndexOf > -1 ? originUrl.Substring(0, lstIndexOf) : originUrl;
+            var mainUrl = Uri.EscapeDataString(lstIndexOf > -1 ? originUrl.Substring(0, lstIndexOf) : originUrl);
             return !redirectTo.Contains("?url=") ? $"{redirectTo}?url={mainUrl}" : $"{redirectTo}{mainUrl}";
         }
 

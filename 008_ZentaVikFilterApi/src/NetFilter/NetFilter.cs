@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,7 @@ namespace ZentaVik.FilterApi.NetFilter
             }
             catch (Exception ex)
             {
+                PFAPI.pf_free();
                 throw new FilterException(ReturnCode.FailNetStart,
                     $"{GetType().Name}.{MethodBase.GetCurrentMethod().Name} NF init failed!", ex);
             }
@@ -177,7 +179,7 @@ namespace ZentaVik.FilterApi.NetFilter
             List<UrlFilterEventArg> filters;
                         lock (_nonStaticLockObject)
             {
-                filters = UrlFilterEventArgs.FindAll(x => x.EndpointId == id && x.Host.ToLower().Equals(originHost));
+                filters = UrlFilterEventArgs.FindAll(x => x.EndpointId == id && x.Host.ToLower().Equals(originHost.ToLower()));
             }
 
             var rule = FindUrlInRules(originHost.ToLower(), ActionType.Ask);
@@ -249,7 +251,7 @@ namespace ZentaVik.FilterApi.NetFilter
             List<UrlFilterEventArg> filters;
             lock (_nonStaticLockObject)
             {
-                filters = UrlFilterEventArgs.FindAll(x => x.Host.ToLower().Contains(originHost));
+                filters = UrlFilterEventArgs.FindAll(x => x.Host.ToLower().Equals(originHost.ToLower()));
             }
 
             var rule = FindUrlInRules(originHost.ToLower(), ActionType.Ask);
@@ -322,7 +324,7 @@ namespace ZentaVik.FilterApi.NetFilter
             List<UrlFilterEventArg> filters;
             lock (_nonStaticLockObject)
             {
-                filters = UrlFilterEventArgs.FindAll(x => x.EndpointId == id && x.Host.ToLower().Equals(originHost));
+                filters = UrlFilterEventArgs.FindAll(x => x.EndpointId == id && x.Host.ToLower().Equals(originHost.ToLower()));
             }
 
             var rule = FindUrlInRules(originHost.ToLower(), ActionType.Ask);
@@ -553,7 +555,7 @@ namespace ZentaVik.FilterApi.NetFilter
         private bool DeepCompare(string urlName, string ruleUrlName)
         {
             var lstIndexOf = ruleUrlName.LastIndexOf('/');
-            var preUrlPath = ruleUrlName.Substring(0, lstIndexOf);
+            var preUrlPath = lstIndexOf > -1 ? ruleUrlName.Substring(0, lstIndexOf) : ruleUrlName;
             return SmartCompare(urlName, preUrlPath);
         }
 
@@ -570,7 +572,7 @@ namespace ZentaVik.FilterApi.NetFilter
             return false;
         }
 
-        private NF_TCP_CONN_INFO CurrentConnInfo { get; set; }
+        private ConcurrentDictionary<ulong, NF_TCP_CONN_INFO> CurrentConnInfo { get; } = new ConcurrentDictionary<ulong, NF_TCP_CONN_INFO>();
 
         #endregion
     }

@@ -115,6 +115,7 @@ namespace ZentaVik.VPNServices.WireGuard.Ipc
             // An empty message writes nothing and returns null.
             if (message.MessageData == null || message.MessageData.Count() == 0)
             {
+                pipe.Dispose();
                 return null;
             }
 

@@ -8,7 +8,7 @@ namespace ZalbeLio.Components.CreateProcess
     public static class CreateProcessEx
     {
         /// <summary>
-        /// Starts a Process and attach a debugger.
+        /// Starts a Process with a debugger attached, then detaches it so the process runs.
         /// </summary>
         /// <param name="aExecuteable">The atexecuteable.</param>
         /// <param name="aParams">The atparams.</param>
@@ -22,8 +22,24 @@ namespace ZalbeLio.Components.CreateProcess
             stSecuAttribs.length = Marshal.SizeOf(stSecuAttribs);
             stSecuAttribs2.length = Marshal.SizeOf(stSecuAttribs2);
 
-            HelperFunctions.DebugLine(CreateProcess(aExecuteable, aParams, ref stSecuAttribs, ref stSecuAttribs2, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo).ToString());
+            bool created = CreateProcess(aExecuteable, aParams, ref stSecuAttribs, ref stSecuAttribs2, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo);
+            HelperFunctions.DebugLine(created.ToString());
+            if (!created)
+            {
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            }
+
+            // The debuggee waits at its first debug event while a debugger holds it; detaching lets it run.
+            DebugActiveProcessStop(sProcessInfo.dwProcessId);
+            CloseHandle(sProcessInfo.hProcess);
+            CloseHandle(sProcessInfo.hThread);
         }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool DebugActiveProcessStop(int dwProcessId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
 
         /// <summary>
         /// Creates the new process.

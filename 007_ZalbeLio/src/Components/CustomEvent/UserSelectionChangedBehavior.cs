@@ -73,22 +73,22 @@ namespace ZalbeLio.Components.CustomEvent
 
         void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            m_expectingSelectionChanged = true;
+            m_expectingSelectionChanged = false;
         }
 
         void OnKeyDown(object sender, KeyEventArgs e)
         {
-            m_expectingSelectionChanged = false;
+            m_expectingSelectionChanged = true;
         }
 
         void OnKeyUp(object sender, KeyEventArgs e)
         {
-            m_expectingSelectionChanged = true;
+            m_expectingSelectionChanged = false;
         }
 
         void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            m_expectingSelectionChanged = false;
+            m_expectingSelectionChanged = true;
         }
 
         void OnSelectionChanged(object sender, SelectionChangedEventArgs e)

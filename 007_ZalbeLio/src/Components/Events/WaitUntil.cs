@@ -11,12 +11,14 @@ namespace ZalbeLio.Components.Events
         SemaphoreSlim _gotAllowed;
         T _prop;
         IEnumerable<T> _allowedValues;
+        readonly object _releaseLock = new object();
         public T Prop {
             get { return _prop; }
             set {
                 _prop = value;
-                if (_allowedValues != null && _allowedValues.Contains(value) && _gotAllowed.CurrentCount == 0)
-                    _gotAllowed.Release();
+                lock (_releaseLock)
+                    if (_allowedValues != null && _allowedValues.Contains(value) && _gotAllowed.CurrentCount == 0)
+                        _gotAllowed.Release();
             }
         }
         public async Task<bool> WaitUntilPropertyIs(int timeout, IEnumerable<T> allowedValues)

@@ -113,7 +113,7 @@ namespace ZalbeLio.Components.JsonExecutor
                             }
                             else
                             {
-                                foreach (JToken paramToken in t[@"params"])
+                                foreach (JToken paramToken in t[@"params"] ?? new JObject())
                                 {
                                     var paramProperty = (JProperty)paramToken;
                                     if (paramProperty.Name.Equals(parameterInfo.Name, StringComparison.InvariantCultureIgnoreCase))
