@@ -5,7 +5,7 @@ using ZentaVik.VPNServices;
 namespace ZentaVik.Communication
 {
     /// <summary>
-    /// Declares the callbacks from PVN-Service to the VPN UI
+    /// Declares the callbacks from the VPN service to the VPN UI
     /// </summary>
     [ServiceContract]
     public interface IZentaVikComCallback
