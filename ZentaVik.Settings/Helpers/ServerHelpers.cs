@@ -124,8 +124,8 @@ namespace ZentaVik.Settings.Helpers
                 {
                     if (res.AllReachableServer.Count > 1)
                     {
-                        var orderdList = from o in res.AllReachableServer orderby o.Ping select o;
-                        res.AllReachableServer = new LinkedList<ServerTestResult>(orderdList);
+                        var orderedList = from o in res.AllReachableServer orderby o.Ping select o;
+                        res.AllReachableServer = new LinkedList<ServerTestResult>(orderedList);
                     }
                     if (res.FastestServer == null)
                         res.FastestServer = res.AllReachableServer.First();
