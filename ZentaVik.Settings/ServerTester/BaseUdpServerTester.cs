@@ -118,11 +118,11 @@ namespace ZentaVik.Settings.ServerTester
 								vpnType = @"IPSec";
 							}
 
-							foreach (var aServer in aServerToConnectTo.Configurations)
+							foreach (var aConfig in aServerToConnectTo.Configurations)
 							{
-								if (aServer.Type.Equals(vpnType, StringComparison.CurrentCultureIgnoreCase))
+								if (aConfig.Type.Equals(vpnType, StringComparison.CurrentCultureIgnoreCase))
 								{
-									config = aServer;
+									config = aConfig;
 									break;
 								}
 							}

@@ -63,11 +63,11 @@ namespace ZentaVik.Settings.ServerTester
 					// The other protocol is kept as a second attempt if the chosen one fails.
 					var alternativeProt = config.Type.ToLower() == "openvpn" ? "openvpn_tcp" : "openvpn";
 
-					foreach (var aServer in server.Configurations)
+					foreach (var aConfig in server.Configurations)
 					{
-						if (string.Equals(aServer?.Type, alternativeProt, StringComparison.InvariantCultureIgnoreCase))
+						if (string.Equals(aConfig?.Type, alternativeProt, StringComparison.InvariantCultureIgnoreCase))
 						{
-							alternativeConfig = aServer;
+							alternativeConfig = aConfig;
 							break;
 						}
 					}
