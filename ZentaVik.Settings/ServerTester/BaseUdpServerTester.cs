@@ -29,24 +29,21 @@ namespace ZentaVik.Settings.ServerTester
 			ServerTestResult result;
 			if (!String.IsNullOrEmpty(server.IpV6) && await SupportsIpV6())
 			{
-				var taskResult =
+				result =
 					await
 					HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, true, MZentaVikCom));
-				result = taskResult;
 				if (result.Port == -1)
 				{
-					taskResult =
+					result =
 						await
 						HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, false, MZentaVikCom));
-					result = taskResult;
 				}
 			}
 			else
 			{
-				var taskResult =
+				result =
 					await
 					HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, false, MZentaVikCom));
-				result = taskResult;
 			}
 
 			result.VpnType = VpnType;

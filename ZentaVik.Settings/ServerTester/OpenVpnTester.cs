@@ -85,24 +85,21 @@ namespace ZentaVik.Settings.ServerTester
 					ServerTestResult result;
 					if (maybeSupportsV6)
 					{
-						var taskResult =
+						result =
 							await
 							HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, config, true, MZentaVikCom));
-						result = taskResult;
 						if (result.Port == -1)
 						{
-							taskResult =
+							result =
 								await
 								HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, config, false, MZentaVikCom));
-							result = taskResult;
 						}
 					}
 					else
 					{
-						var taskResult =
+						result =
 							await
 							HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, config, false, MZentaVikCom));
-						result = taskResult;
 					}
 					result.VpnType = VpnType;
 
@@ -113,24 +110,21 @@ namespace ZentaVik.Settings.ServerTester
 					{
 						if (maybeSupportsV6)
 						{
-							var taskResult =
+							result =
 								await
 								HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, alternativeConfig, true, MZentaVikCom));
-							result = taskResult;
 							if (result.Port == -1)
 							{
-								taskResult =
+								result =
 									await
 									HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, alternativeConfig, false, MZentaVikCom));
-								result = taskResult;
 							}
 						}
 						else
 						{
-							var taskResult =
+							result =
 								await
 								HelperFunctions.GrabExceptionsAndReturnTask<ServerTestResult>(GetServerPortPing(server, alternativeConfig, false, MZentaVikCom));
-							result = taskResult;
 						}
 					}
 
