@@ -399,7 +399,7 @@ namespace ZentaVik.Settings
             InstallBetaVersions = false;
             OnPropertyChanged("InstallBetaVersions");
             ReleaseChannel = Channel.Live;
-            LoginServer = "rest.vpnservice.example";
+            LoginServer = Constants.DefaultLoginServer;
             StatsMinutesOnline = 0;
             WiFiSecureSsids = new List<string>();
             WiFiUnsecureSsids = new List<string>();
