@@ -13,7 +13,6 @@ namespace Service
 	using System.IO;
 	using ZentaVik.VPNServices.Components;
 	using ZentaVik.VPNServices.Helpers;
-	using IpAddresssWithMask = ZentaVik.VPNServices.Components.IpAddressWithMask;
 
 	public class FirewallHelper
 	{
@@ -208,12 +207,12 @@ namespace Service
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IPAddress> aIpExceptionList, bool lidUpdate = true)
 		{
-			var aIpExceptionListWithMask = aIpExceptionList.Select(IpAddresssWithMask.IpAddressToIpAdressWithMask);
+			var aIpExceptionListWithMask = aIpExceptionList.Select(IpAddressWithMask.IpAddressToIpAdressWithMask);
 
 			return await LockInternetConnection(aType, aIpExceptionListWithMask, lidUpdate);
 		}
 
-		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IpAddresssWithMask> aIpExceptionList, bool lidUpdate = true)
+		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IpAddressWithMask> aIpExceptionList, bool lidUpdate = true)
 		{
 			if (HelperFunctions.IsWinVistaOrGreater())
 			{
@@ -261,7 +260,7 @@ namespace Service
 					AddExceptionEntry(string.Empty, aType, s.Trim());
 				}
 
-				foreach (IpAddresssWithMask ip in aIpExceptionList)
+				foreach (IpAddressWithMask ip in aIpExceptionList)
 				{
 					// Add Exceptions, each family's to its own layer
 					if ((ip.Ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) == (aType == LockType.LockIpv6))
@@ -280,7 +279,7 @@ namespace Service
 			}
 		}
 
-		public bool AddException(IpAddresssWithMask ip)
+		public bool AddException(IpAddressWithMask ip)
 		{
 			if (ip.Ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
 			{
@@ -293,7 +292,7 @@ namespace Service
 
 		}
 
-		private bool AddExceptionV4(IpAddresssWithMask ip)
+		private bool AddExceptionV4(IpAddressWithMask ip)
 		{
 			if (HelperFunctions.IsWinVistaOrGreater())
 			{
@@ -316,7 +315,7 @@ namespace Service
 			return false;
 		}
 
-		private bool AddExceptionV6(IpAddresssWithMask ip)
+		private bool AddExceptionV6(IpAddressWithMask ip)
 		{
 			if (HelperFunctions.IsWinVistaOrGreater())
 			{
