@@ -227,35 +227,35 @@ namespace Service
 						aTypeString = "lockV6";
 						break;
 				}
-				var aV4Result = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
+				var lockResult = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
 				{
 					FileName = _mHelperExe,
 					Arguments = "-" + aTypeString
 				});
 
-				if (aV4Result.Contains("ERR: STATUSCODE IS"))
+				if (lockResult.Contains("ERR: STATUSCODE IS"))
 				{
 					// Without its layer the family is not locked, so the next lock tries again.
-					Debug.WriteLine("FH ERR:" + aV4Result);
+					Debug.WriteLine("FH ERR:" + lockResult);
 					return false;
 				}
 
 
-				string[] aSList = aV4Result.Split('\n');
+				string[] lines = lockResult.Split('\n');
 
 				if (lidUpdate)
 				{
 					if (aType == LockType.LockIpv4)
 					{
-						_mLidv4 = GetLayerId(aV4Result);
+						_mLidv4 = GetLayerId(lockResult);
 					}
 					else if (aType == LockType.LockIpv6)
 					{
-						_mLidv6 = GetLayerId(aV4Result);
+						_mLidv6 = GetLayerId(lockResult);
 					}
 				}
 
-				foreach (var s in aSList)
+				foreach (var s in lines)
 				{
 					AddExceptionEntry(string.Empty, aType, s.Trim());
 				}
