@@ -164,11 +164,11 @@ namespace Service
 					}
 
 
-					string[] elArray = emptyLayerResult.Split('\n');
+					string[] lines = emptyLayerResult.Split('\n');
 
 					_mPortLid = GetLayerId(emptyLayerResult);
 
-					foreach (var s in elArray)
+					foreach (var s in lines)
 					{
 						AddExceptionEntry(string.Empty, LockType.LockPort, s.Trim());
 					}
@@ -176,20 +176,18 @@ namespace Service
 
 				if (!string.IsNullOrEmpty(_mPortLid))
 				{
-					string setLockPort = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
+					string lockPortResult = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo
 					{
 						FileName = _mHelperExe,
 						Arguments = string.Format("-lockport -LID {0} -PORT {1}", _mPortLid, aPort)
 					});
 
-					if (setLockPort.Contains("ERR: STATUSCODE IS"))
+					if (lockPortResult.Contains("ERR: STATUSCODE IS"))
 					{
-						Debug.WriteLine("FH ERR:" + setLockPort);
+						Debug.WriteLine("FH ERR:" + lockPortResult);
 					}
 
-					string[] outputList = setLockPort.Split('\n');
-
-					foreach (var s in outputList)
+					foreach (var s in lockPortResult.Split('\n'))
 					{
 						AddExceptionEntry(string.Empty, LockType.LockPort, s.Trim());
 					}
