@@ -205,9 +205,7 @@ namespace Service
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IPAddress> aIpExceptionList, bool lidUpdate = true)
 		{
-			var aIpExceptionListWithMask = aIpExceptionList.Select(IpAddressWithMask.IpAddressToIpAdressWithMask);
-
-			return await LockInternetConnection(aType, aIpExceptionListWithMask, lidUpdate);
+			return await LockInternetConnection(aType, aIpExceptionList.Select(IpAddressWithMask.IpAddressToIpAdressWithMask), lidUpdate);
 		}
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IpAddressWithMask> aIpExceptionList, bool lidUpdate = true)
