@@ -29,8 +29,8 @@ namespace ZalbeLio.Components.Log
         public virtual object GetItem()
         {
             var itemType = Type.GetType(ClassName);
-            var metod = typeof(McSerializedItem).GetMethod("DeserializeObject", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
-            var generic = metod.MakeGenericMethod(itemType);
+            var method = typeof(McSerializedItem).GetMethod("DeserializeObject", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+            var generic = method.MakeGenericMethod(itemType);
             return generic.Invoke(null, new object[] { Item });
         }
 
