@@ -65,12 +65,11 @@ namespace ZalbeLio.Components.JsonExecutor
                         object[] evalParams =
                         {
                             string.Format("{0}({1})", callBackFunctionName,
-                                ((JObject)resultObject).ToString(Newtonsoft.Json.Formatting.None))
+                                objResult.ToString(Newtonsoft.Json.Formatting.None))
                         };
                         return aDocumentToCall.InvokeScript("eval", evalParams);
                     }
-                    var obj = new[] {resultObject};
-                    return aDocumentToCall.InvokeScript(callBackFunctionName, obj);
+                    return aDocumentToCall.InvokeScript(callBackFunctionName, new[] {resultObject});
                 }
                 catch (Exception ex)
                 {
