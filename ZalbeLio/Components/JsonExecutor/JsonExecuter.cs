@@ -81,8 +81,8 @@ namespace ZalbeLio.Components.JsonExecutor
 
         public void ParseAndExecuteJson(string aJsonString, McWebBrowser document)
         {
-            var t = JToken.Parse(aJsonString);
-            if (t[@"func"] != null)
+            var request = JToken.Parse(aJsonString);
+            if (request[@"func"] != null)
             {
                 var myMethods = Executer.GetType().GetMethods();
 
@@ -92,12 +92,12 @@ namespace ZalbeLio.Components.JsonExecutor
                 BrowserCallBackDelegate jsCallBackDelegate = null;
                 foreach (MethodInfo f in myMethods)
                 {
-                    if (f.Name.Equals(t[@"func"].ToString(), StringComparison.InvariantCultureIgnoreCase))
+                    if (f.Name.Equals(request[@"func"].ToString(), StringComparison.InvariantCultureIgnoreCase))
                     {
                         if (jsCallBackDelegate == null)
                         {
-                            if (t[@"callback"] != null && (!string.IsNullOrEmpty(t[@"callback"].ToString()) && document != null))
-                                jsCallBackDelegate = GetJsFunction(t[@"callback"].ToString(), document);
+                            if (request[@"callback"] != null && (!string.IsNullOrEmpty(request[@"callback"].ToString()) && document != null))
+                                jsCallBackDelegate = GetJsFunction(request[@"callback"].ToString(), document);
                         }
                         var funcParameters = f.GetParameters();
                         var filteredParams = new List<object>();
@@ -112,7 +112,7 @@ namespace ZalbeLio.Components.JsonExecutor
                             }
                             else
                             {
-                                foreach (JToken paramToken in t[@"params"] ?? new JObject())
+                                foreach (JToken paramToken in request[@"params"] ?? new JObject())
                                 {
                                     var paramProperty = (JProperty)paramToken;
                                     if (paramProperty.Name.Equals(parameterInfo.Name, StringComparison.InvariantCultureIgnoreCase))
@@ -164,7 +164,7 @@ namespace ZalbeLio.Components.JsonExecutor
                 if (myMethods.Length == 0 || !functionInResult)
                 {
                     HelperFunctions.DebugLine(string.Format("Could not find a Function called {0} WITH PARAMS {1}",
-                        t[@"func"], t[@"params"]));
+                        request[@"func"], request[@"params"]));
                 }
             }
         }
