@@ -141,8 +141,8 @@ namespace ZalbeLio.Components.JsonExecutor
                 JsonCallFunction matchingFunc = null;
                 foreach (JsonCallFunction jsonCallFunction in functionsToCall)
                 {
-                    if ((matchingFunc != null ? matchingFunc.Parameters : null) == null ||
-                        (matchingFunc.Parameters.Length < (jsonCallFunction.Parameters != null ? jsonCallFunction.Parameters.Length : 0)))
+                    if (matchingFunc?.Parameters == null ||
+                        (matchingFunc.Parameters.Length < (jsonCallFunction.Parameters?.Length ?? 0)))
                         matchingFunc = jsonCallFunction;
                 }
 
