@@ -17,12 +17,12 @@ namespace ZalbeLio.Components.CreateProcess
             PROCESS_INFORMATION sProcessInfo = new PROCESS_INFORMATION();
             STARTUPINFO stSTARTUPINFO = new STARTUPINFO();
             stSTARTUPINFO.wShowWindow = 1;
-            SECURITY_ATTRIBUTES stSecuAttribs = new SECURITY_ATTRIBUTES();
-            SECURITY_ATTRIBUTES stSecuAttribs2 = new SECURITY_ATTRIBUTES();
-            stSecuAttribs.length = Marshal.SizeOf(stSecuAttribs);
-            stSecuAttribs2.length = Marshal.SizeOf(stSecuAttribs2);
+            SECURITY_ATTRIBUTES stProcessAttribs = new SECURITY_ATTRIBUTES();
+            SECURITY_ATTRIBUTES stThreadAttribs = new SECURITY_ATTRIBUTES();
+            stProcessAttribs.length = Marshal.SizeOf(stProcessAttribs);
+            stThreadAttribs.length = Marshal.SizeOf(stThreadAttribs);
 
-            bool created = CreateProcess(aExecuteable, aParams, ref stSecuAttribs, ref stSecuAttribs2, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo);
+            bool created = CreateProcess(aExecuteable, aParams, ref stProcessAttribs, ref stThreadAttribs, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo);
             HelperFunctions.DebugLine(created.ToString());
             if (!created)
             {
