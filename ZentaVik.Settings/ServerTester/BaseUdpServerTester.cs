@@ -161,7 +161,7 @@ namespace ZentaVik.Settings.ServerTester
 		{
 			Port = 500;
 			VpnType = VpnConnectionType.IKEv2;
-			ConnectivityTester = typeof (IKEv2ConnectiviyTester);
+			ConnectivityTester = typeof (IKEv2ConnectivityTester);
 		}
 	}
 }

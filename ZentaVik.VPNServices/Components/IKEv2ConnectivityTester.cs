@@ -10,7 +10,7 @@ namespace ZentaVik.VPNServices.Components
     /// Measures the round trip of an IKE request (IKEv2 IKE_SA_INIT header) to the server's IKE
     /// port; any reply stops the clock, 9999 means unreachable.
     /// </summary>
-    public class IKEv2ConnectiviyTester : ConnectivityTester
+    public class IKEv2ConnectivityTester : ConnectivityTester
     {
         protected virtual byte IkeVersion => 0x20;
         protected virtual byte ExchangeType => 34;
@@ -51,7 +51,7 @@ namespace ZentaVik.VPNServices.Components
     /// L2TP servers are reached through IPsec with IKEv1: probes with a main mode (identity
     /// protection) header.
     /// </summary>
-    public class L2TPConnectivityTester : IKEv2ConnectiviyTester
+    public class L2TPConnectivityTester : IKEv2ConnectivityTester
     {
         protected override byte IkeVersion => 0x10;
         protected override byte ExchangeType => 2;
