@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ZentaVik.VPNServices.Helpers;
 
-public static class EumExtensions
+public static class EnumExtensions
 {
     /// <summary>
     /// Returns the text of a member's DescriptionAttribute, or the member name when it has none.
