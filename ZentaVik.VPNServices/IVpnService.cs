@@ -59,7 +59,7 @@ public interface IVpnService
 
     event DebugDataEvent OnDebugDataAvailable;
 
-    event TrafficDateEvent OnTrafficDataAvailable;
+    event TrafficDataEvent OnTrafficDataAvailable;
 
     event NotifyEvent OnNetShError;
 

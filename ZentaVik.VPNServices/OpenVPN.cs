@@ -47,7 +47,7 @@ namespace ZentaVik.VPNServices
         public event NotifyEvent OnServerNotReachable;
         public event NotifyEvent OnOptionsError;
         public event DebugDataEvent OnDebugDataAvailable;
-        public event TrafficDateEvent OnTrafficDataAvailable;
+        public event TrafficDataEvent OnTrafficDataAvailable;
         public event NotifyEvent OnNetShError;
         public event NotifyEvent OnVpnExited;
 
@@ -904,8 +904,8 @@ namespace ZentaVik.VPNServices
             // TryParse failures leave the counter at 0. A line that does not match the pattern is
             // reported as 0 bytes in and 0 bytes out, not skipped.
             ulong.TryParse(matches.Groups[1].Value, out var bytesReceived);
-            ulong.TryParse(matches.Groups[2].Value, out var bytesSend);
-            OnTrafficDataAvailable?.Invoke(bytesReceived, bytesSend);
+            ulong.TryParse(matches.Groups[2].Value, out var bytesSent);
+            OnTrafficDataAvailable?.Invoke(bytesReceived, bytesSent);
 
         }
         private void Management_HandleHoldRelease(StreamWriter writer)
@@ -943,6 +943,6 @@ namespace ZentaVik.VPNServices
 
         public delegate void DebugDataEvent(string debugData);
 
-        public delegate void TrafficDateEvent(ulong bytesReceived, ulong bytesSend);
+        public delegate void TrafficDataEvent(ulong bytesReceived, ulong bytesSent);
     }
 }
