@@ -46,7 +46,7 @@ namespace Service
         static ZentaVikService()
         {
             Vpn.OnConnected += s => OnConnected(ConnectionStatus.Connected);
-            Vpn.OnConnectedWithErros += s => OnConnected(ConnectionStatus.ConnectedWithErrors);
+            Vpn.OnConnectedWithErrors += s => OnConnected(ConnectionStatus.ConnectedWithErrors);
             Vpn.OnServerNotReachable += s => NotifyStatus(ConnectionStatus.ServerNotReachable);
             Vpn.OnNeedsReconnect += s => NotifyStatus(ConnectionStatus.DoReconnect);
             Vpn.OnOptionsError += s => NotifyStatus(ConnectionStatus.GeneralError);

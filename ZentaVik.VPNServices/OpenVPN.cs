@@ -35,7 +35,7 @@ namespace ZentaVik.VPNServices
         /// Events
 
         public event NotifyEvent OnAuthError;
-        public event NotifyEvent OnConnectedWithErros;
+        public event NotifyEvent OnConnectedWithErrors;
         public event NotifyEvent OnConnected;
         public event NotifyEvent OnDisconnected;
         public event NotifyEvent OnConnectionDropped;
@@ -704,7 +704,7 @@ namespace ZentaVik.VPNServices
         private void HandleInitCompleteWithErrors()
         {
             ConnectStatus = ConnectionStatus.ConnectedWithErrors;
-            OnConnectedWithErros?.Invoke(this);
+            OnConnectedWithErrors?.Invoke(this);
         }
 
         private async Task HandleSigtermHard()

@@ -136,7 +136,7 @@ namespace ZentaVik.Tests
         }
 
         [Theory]
-        [InlineData("Initialization Sequence Completed With Errors", "OnConnectedWithErros")]
+        [InlineData("Initialization Sequence Completed With Errors", "OnConnectedWithErrors")]
         [InlineData("Initialization Sequence Completed", "OnConnected")]
         [InlineData("AUTH: Received control message: AUTH_FAILED", "OnAuthError")]
         [InlineData("Cannot load certificate file c.crt", "OnCertificateMissing")]
