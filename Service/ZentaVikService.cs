@@ -404,17 +404,17 @@ namespace Service
 
         public void CorrectTapProtocolls()
         {
-            NetHelpers.CorrectProtocollsForAdapter(false);
+            NetHelpers.CorrectProtocolsForAdapter(false);
         }
 
         public void CorrectTapProtocollsWithParams(bool disableIpV6)
         {
-            NetHelpers.CorrectProtocollsForAdapter(disableIpV6);
+            NetHelpers.CorrectProtocolsForAdapter(disableIpV6);
         }
 
         public void SetIpV6Status(string adapter, bool disableIpV6)
         {
-            NetHelpers.CorrectProtocollsForAdapter(disableIpV6, adapter);
+            NetHelpers.CorrectProtocolsForAdapter(disableIpV6, adapter);
         }
 
         #endregion

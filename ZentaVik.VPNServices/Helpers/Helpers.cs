@@ -254,7 +254,7 @@ namespace ZentaVik.VPNServices.Helpers
             }
         }
 
-        public static void SetAllTapV9MediaStatus(MediaStatus aMediaStatus, bool foreRestartNetwork = true)
+        public static void SetAllTapV9MediaStatus(MediaStatus aMediaStatus, bool forceRestartNetwork = true)
         {
             NetworkInterface[] nics = new NetworkInterface[0];
 
@@ -312,10 +312,10 @@ namespace ZentaVik.VPNServices.Helpers
                                                 SetAdapterStaticIp(adapter.Name);
                                             }
 
-                                            // With foreRestartNetwork false the new MediaStatus
+                                            // With forceRestartNetwork false the new MediaStatus
                                             // sits in the registry until the adapter is next
                                             // restarted.
-                                            if (foreRestartNetwork)
+                                            if (forceRestartNetwork)
                                             {
                                                 SetNetworkCardStatus(adapter.Name, true);
                                                 SetNetworkCardStatus(adapter.Name, false);
@@ -371,7 +371,7 @@ namespace ZentaVik.VPNServices.Helpers
             return retInterfaces.ToArray();
         }
 
-        public static void CorrectProtocollsForAdapter(bool disableIpV6, String aAdapterName = "tap0901")
+        public static void CorrectProtocolsForAdapter(bool disableIpV6, String aAdapterName = "tap0901")
         {
             // Every binding on the adapter is disabled first, then only IPv4 is enabled again;
             // IPv6 is enabled only when disableIpV6 is false.

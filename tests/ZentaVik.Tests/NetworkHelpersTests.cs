@@ -89,11 +89,11 @@ namespace ZentaVik.Tests
             Assert.All(adapters, name => Assert.Equal("up", File.ReadAllText("/sys/class/net/" + name + "/operstate").Trim()));
 
             File.Delete(Path.Combine(HelperFunctions.ToolsPath, "nvspbind.state"));
-            Helpers.CorrectProtocollsForAdapter(true, Tap);
+            Helpers.CorrectProtocolsForAdapter(true, Tap);
             Assert.Contains(Tap + " ms_server disabled\n" + Tap + " ms_pacer disabled\n" + Tap + " ms_tcpip enabled\n" + Tap + " ms_tcpip6 disabled", State("nvspbind"));
             Assert.DoesNotContain("teredo", State("netsh"));
 
-            Helpers.CorrectProtocollsForAdapter(false, Tap);
+            Helpers.CorrectProtocolsForAdapter(false, Tap);
             Assert.Contains(Tap + " ms_tcpip enabled\n" + Tap + " ms_tcpip6 enabled", State("nvspbind"));
             Assert.Contains("teredo\tdisable", State("netsh"));
         }
