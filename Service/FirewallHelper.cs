@@ -205,7 +205,7 @@ namespace Service
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IPAddress> aIpExceptionList, bool lidUpdate = true)
 		{
-			return await LockInternetConnection(aType, aIpExceptionList.Select(IpAddressWithMask.IpAddressToIpAdressWithMask), lidUpdate);
+			return await LockInternetConnection(aType, aIpExceptionList.Select(IpAddressWithMask.IpAddressToIpAddressWithMask), lidUpdate);
 		}
 
 		private async Task<bool> LockInternetConnection(LockType aType, IEnumerable<IpAddressWithMask> aIpExceptionList, bool lidUpdate = true)

@@ -151,7 +151,7 @@ public class IpAddressWithMask
         return true;
     }
 
-    public static IpAddressWithMask? IpAddressToIpAdressWithMask(IPAddress ip)
+    public static IpAddressWithMask? IpAddressToIpAddressWithMask(IPAddress ip)
     {
         return new IpAddressWithMask(ip);
     }
