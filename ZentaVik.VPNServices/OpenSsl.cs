@@ -8,7 +8,7 @@ namespace ZentaVik.VPNServices
 {
     public class OpenSsl
     {
-        private const int MKeyStrengh = 2048;
+        private const int MKeyStrength = 2048;
         private const string MOpenSslConfig = "openssl.txt";
         private readonly string _mKeyOutDir;
         private readonly string _mOpenSslBinDir;
@@ -40,7 +40,7 @@ namespace ZentaVik.VPNServices
 
         protected bool ExecOpenSsl(string openSslParams)
         {
-            bool successed = true;
+            bool succeeded = true;
             ProcessStartInfo process = new ProcessStartInfo
             {
                 FileName = Path.Combine(_mOpenSslBinDir, "openssl.exe"),
@@ -56,18 +56,18 @@ namespace ZentaVik.VPNServices
             catch (Exception e)
             {
                 Debug.WriteLine("COULD NOT EXECUTE OPENSSL " + e.Message);
-                successed = false;
+                succeeded = false;
             }
 
-            return successed;
+            return succeeded;
         }
 
         public string CreateDiffieHellmanKeyFile()
         {
             string dhFilePath = string.Empty;
             // With a strength of 2048 this gives "dh2048.pem" in the output folder.
-            string dhFile = Path.Combine(_mKeyOutDir, $"dh{MKeyStrengh}.pem");
-            if (ExecOpenSsl($"dhparam -out \"{dhFile}\" {MKeyStrengh}"))
+            string dhFile = Path.Combine(_mKeyOutDir, $"dh{MKeyStrength}.pem");
+            if (ExecOpenSsl($"dhparam -out \"{dhFile}\" {MKeyStrength}"))
             {
                 dhFilePath = dhFile;
             }

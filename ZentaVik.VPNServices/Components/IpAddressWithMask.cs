@@ -42,9 +42,9 @@ public class IpAddressWithMask
 
             // The ones are built in a long so that /32 does not overflow. /24 gives 0xFFFFFF00 and
             // /0 gives 0.
-            var bitsToCHopOff = 32 - bitsToLeftShift;
+            var bitsToChopOff = 32 - bitsToLeftShift;
             var maskUint = 0xFFFFFFFF;
-            maskUint &= (uint)((1L << bitsToLeftShift) - 1L << bitsToCHopOff);
+            maskUint &= (uint)((1L << bitsToLeftShift) - 1L << bitsToChopOff);
             // IPAddress takes the value in network byte order, so 0xFFFFFF00 must be swapped to
             // read as 255.255.255.0.
             _mMask = new IPAddress((uint)IPAddress.HostToNetworkOrder((int)maskUint));

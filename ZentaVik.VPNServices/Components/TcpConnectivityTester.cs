@@ -33,11 +33,11 @@ namespace ZentaVik.VPNServices.Components
                         {
                             var sendBytes = new byte[] { 0x00, 0x0e, 0x38, 0xf0, 0x2d, 0xc8, 0x59, 0x9d, 0xb3, 0xc6, 0xb8, 0x00, 0x00, 0x00, 0x00, 0x00 };
                             await clientStream.WriteAsync(sendBytes, 0, sendBytes.Length);
-                            var recieveBytes = new byte[1];
+                            var receiveBytes = new byte[1];
                             // Blocking read of one byte; the timeout scope is what bounds this
                             // wait, and any single byte counts as a reply. A connection closed
                             // without one counts as unreachable.
-                            return clientStream.Read(recieveBytes, 0, 1) == 1 ? stopWatch.ElapsedMilliseconds : 9999;
+                            return clientStream.Read(receiveBytes, 0, 1) == 1 ? stopWatch.ElapsedMilliseconds : 9999;
 
                         }
                         // A stream that cannot both read and write counts as unreachable.

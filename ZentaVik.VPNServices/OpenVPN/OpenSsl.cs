@@ -7,7 +7,7 @@ namespace ZentaVik.VPNServices.OpenVPN
 {
     public class OpenSsl
     {
-        const int MKeyStrengh = 2048;
+        const int MKeyStrength = 2048;
         const string MOpenSslConfig = "openssl.txt";
 
         private readonly string _mKeyOutDir;
@@ -80,9 +80,9 @@ namespace ZentaVik.VPNServices.OpenVPN
             var keyFile = string.Empty;
             // With a strength of 2048, the file is named "dh2048.pem", and the same number is
             // passed as the prime length in bits.
-            var diffieHellmanKeyFile = Path.Combine(_mKeyOutDir, string.Format("dh{0}.pem", MKeyStrengh));
+            var diffieHellmanKeyFile = Path.Combine(_mKeyOutDir, string.Format("dh{0}.pem", MKeyStrength));
 
-            if (ExecOpenSsl(string.Format("dhparam -out \"{0}\" {1}", diffieHellmanKeyFile, MKeyStrengh)))
+            if (ExecOpenSsl(string.Format("dhparam -out \"{0}\" {1}", diffieHellmanKeyFile, MKeyStrength)))
             {
                 keyFile = diffieHellmanKeyFile;
             }
