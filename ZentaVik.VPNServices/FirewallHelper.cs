@@ -137,13 +137,13 @@ namespace ZentaVik.VPNServices
                 // clears _mPortLid.
                 if (String.IsNullOrEmpty(_mPortLid))
                 {
-                    var layerCreationSwitch = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo { FileName = _mHelperExe, Arguments = "-addemptylayer" });
-                    if (layerCreationSwitch.Contains("ERR: STATUSCODE IS"))
+                    var layerCreationResult = HelperFunctions.ExecuteProcessAndGetResult(new ProcessStartInfo { FileName = _mHelperExe, Arguments = "-addemptylayer" });
+                    if (layerCreationResult.Contains("ERR: STATUSCODE IS"))
                     {
-                        Debug.WriteLine("FH ERR:" + layerCreationSwitch);
+                        Debug.WriteLine("FH ERR:" + layerCreationResult);
                     }
-                    var lines = layerCreationSwitch.Split(new[] { '\n' });
-                    _mPortLid = GetLayerId(layerCreationSwitch);
+                    var lines = layerCreationResult.Split(new[] { '\n' });
+                    _mPortLid = GetLayerId(layerCreationResult);
                     foreach (var line in lines)
                     {
                         // The output from creating the layer is stored as LockPort entries, so the

@@ -16,7 +16,7 @@ namespace ZentaVik.VPNServices
 {
     public sealed class OpenVpn : IDisposable
     {
-        private const uint UnEventPermissions = 0x1F0003;
+        private const uint EventAllAccess = 0x1F0003;
 
         private readonly string _mOpenVpnBinDir;
         private bool _exitOpenVpn = false;
@@ -244,7 +244,7 @@ namespace ZentaVik.VPNServices
             OnDebugDataAvailable?.Invoke("######################### STARTING A NEW CONNECTION #########################");
             // "ZentaVik5OVPNQuit" must match the name passed to --service below. That is how the
             // same named event is later opened to ask openvpn.exe to exit.
-            var openEvent = OpenEvent(UnEventPermissions, true, "ZentaVik5OVPNQuit");
+            var openEvent = OpenEvent(EventAllAccess, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
                 using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
@@ -398,7 +398,7 @@ namespace ZentaVik.VPNServices
             }
 
             ConnectStatus = ConnectionStatus.Disconnecting;
-            var openEvent = OpenEvent(UnEventPermissions, true, "ZentaVik5OVPNQuit");
+            var openEvent = OpenEvent(EventAllAccess, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
                 using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
@@ -763,11 +763,11 @@ namespace ZentaVik.VPNServices
         private async void HandleOpenVpnManagement()
         {
 
-            var mCurRetryCount = 0;
-            TcpClient mManagementSocket;
+            var retryCount = 0;
+            TcpClient managementSocket;
             try
             {
-                mManagementSocket = new TcpClient();
+                managementSocket = new TcpClient();
             }
             catch (Exception ex)
             {
@@ -778,33 +778,33 @@ namespace ZentaVik.VPNServices
             {
                 try
                 {
-                    mManagementSocket.Connect("127.0.0.1", _mOpenVpnManagementPort);
+                    managementSocket.Connect("127.0.0.1", _mOpenVpnManagementPort);
                 }
                 catch (Exception ex)
                 {
                     OnDebugDataAvailable?.Invoke("COULD NOT CONNECT TO MANAGEMENT SOCKET: " + ex.Message);
                     if (_exitOpenVpn)
                     {
-                        mCurRetryCount = 999;
+                        retryCount = 999;
                     }
                     else
                     {
-                        mCurRetryCount++;
+                        retryCount++;
                         Thread.Sleep(500);
                     }
                 }
-            } while (!mManagementSocket.Connected && mCurRetryCount <= 20);
-            if (mCurRetryCount <= 20)
+            } while (!managementSocket.Connected && retryCount <= 20);
+            if (retryCount <= 20)
             {
                 try
                 {
-                    using (var reader = new StreamReader(mManagementSocket.GetStream(), Encoding.ASCII))
-                    using (var writer = new StreamWriter(mManagementSocket.GetStream(), Encoding.ASCII))
+                    using (var reader = new StreamReader(managementSocket.GetStream(), Encoding.ASCII))
+                    using (var writer = new StreamWriter(managementSocket.GetStream(), Encoding.ASCII))
                     {
                         try
                         {
 
-                            if (mManagementSocket.Connected)
+                            if (managementSocket.Connected)
                             {
                                 // "bytecount 1" asks for a traffic count every second, and "state
                                 // on" turns on >STATE: notifications. Neither is flushed here, so
@@ -815,7 +815,7 @@ namespace ZentaVik.VPNServices
                             }
 
                             string line;
-                            while (mManagementSocket.Connected && (line = reader.ReadLine()) != null)
+                            while (managementSocket.Connected && (line = reader.ReadLine()) != null)
                             {
                                 if (!string.IsNullOrEmpty(line))
                                 {
@@ -853,7 +853,7 @@ namespace ZentaVik.VPNServices
                     OnDebugDataAvailable?.Invoke("MANAGEMENT EX GLOBAL: " + ex.Message);
                 }
             }
-            mManagementSocket.Close();
+            managementSocket.Close();
         }
 
         private async Task Management_HandleState(string line)

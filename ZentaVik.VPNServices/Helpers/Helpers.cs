@@ -650,16 +650,16 @@ namespace ZentaVik.VPNServices.Helpers
                 RegistryKey regKey = GetRegNodeForAdapter(adapterName);
                 if (regKey != null)
                 {
-                    string nSString = ns1;
+                    string nameServers = ns1;
 
                     if (!string.IsNullOrEmpty(ns2))
                     {
-                        nSString += "," + ns2;
+                        nameServers += "," + ns2;
                     }
 
                     try
                     {
-                        regKey.SetValue("NameServer", nSString);
+                        regKey.SetValue("NameServer", nameServers);
                         // The notification names the adapter by its Id, the name of the key that
                         // was written, also when the caller named its connection.
                         DhcpNotifyConfigChange(null, regKey.Name.Substring(regKey.Name.LastIndexOf('\\') + 1), false, 0, 0, 0, 0);
