@@ -14,8 +14,7 @@ namespace ZentaVik.VPNServices
         {
             // IPAddress.Parse throws on a null or malformed string, and that exception reaches the
             // caller instead of turning into the 9999 result.
-            var ip = IPAddress.Parse(serverIp);
-            return AsyncTestConnection(ip, serverPort, timeout);
+            return AsyncTestConnection(IPAddress.Parse(serverIp), serverPort, timeout);
         }
 
         #endregion

@@ -358,8 +358,7 @@ namespace ZentaVik.VPNServices
                 }
             }
 
-            var r = await ExecOpenVpn(openVpnParams.ToString().Trim());
-            return r;
+            return await ExecOpenVpn(openVpnParams.ToString().Trim());
         }
 
         private void DeleteAuthFile()

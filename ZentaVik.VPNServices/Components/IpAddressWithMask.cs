@@ -84,9 +84,9 @@ public class IpAddressWithMask
         try
         {
             var maskBytes = subnetmask.GetAddressBytes();
-            var convertedAddress = (uint)(16777216 * Convert.ToUInt32(maskBytes[0]) +
+            var convertedAddress = 16777216 * Convert.ToUInt32(maskBytes[0]) +
                                           65536 * Convert.ToUInt32(maskBytes[1]) + 256 * Convert.ToUInt32(maskBytes[2]) +
-                                          Convert.ToUInt32(maskBytes[3]));
+                                          Convert.ToUInt32(maskBytes[3]);
             var uBit = (uint)Math.Pow(2, 31);
 
             uint cidrBitCount = 0;

@@ -86,9 +86,7 @@ namespace ZentaVik.VPNServices.WireGuard.Ipc
 
 
                 // Build the ipc message
-                var message = new WgIpcMessage(Encoding.UTF8.GetString(answer.ToArray()));
-
-                return message;
+                return new WgIpcMessage(Encoding.UTF8.GetString(answer.ToArray()));
             }
             catch (Exception ex)
             {
