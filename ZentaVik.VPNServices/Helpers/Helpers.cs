@@ -100,7 +100,7 @@ namespace ZentaVik.VPNServices.Helpers
                             foreach (string subKeyName in regKey.GetSubKeyNames())
                             {
                                 // The handle from the previous pass is closed before the next
-                                // subkey is opened; the key that matched is closed at 110 or 114
+                                // subkey is opened; the key that matched is closed in its own branch
                                 // instead.
                                 regKey?.Close();
                                 regKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}\\" + subKeyName);
