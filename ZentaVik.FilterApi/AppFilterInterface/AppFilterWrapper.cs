@@ -1,7 +1,6 @@
 namespace ZentaVik.FilterApi.AppFilterInterface
 {
    using ZentaVik.FilterApi.AppFilter;
-   using ZentaVik.FilterApi.Infrastructure.Tdnsm;
 
    using System.Collections.Concurrent;
 
