@@ -14,7 +14,7 @@ namespace ZentaVik.FilterApi.NetFilter
         public override void tcpConnected(ulong id, NF_TCP_CONN_INFO pConnInfo)
         {
             if (Closed) return;
-            if (pConnInfo.direction == 2)
+            if (pConnInfo.direction == (byte)NF_DIRECTION.NF_D_OUT)
             {
                 PFAPI.pf_addFilter(id,
                     PF_FilterType.FT_PROXY,
@@ -74,12 +74,12 @@ namespace ZentaVik.FilterApi.NetFilter
                     {
                         return PF_DATA_PART_CHECK_RESULT.DPCR_BLOCK;
                     }
-                    var strName = PFAPI.pf_readHeader(pObject.getStream((uint)PF_ObjectPartition.OP_HTTP_HEADER))["Content-Type"];
-                    if (strName == null)
+                    var contentType = PFAPI.pf_readHeader(pObject.getStream((uint)PF_ObjectPartition.OP_HTTP_HEADER))["Content-Type"];
+                    if (contentType == null)
                     {
                         return PF_DATA_PART_CHECK_RESULT.DPCR_FILTER_READ_ONLY;
                     }
-                    if (strName.Contains("text/html") && BlockUrls?.Count > 0 && !string.IsNullOrWhiteSpace(BlockUrls[0].UrlName))
+                    if (contentType.Contains("text/html") && BlockUrls?.Count > 0 && !string.IsNullOrWhiteSpace(BlockUrls[0].UrlName))
                     {
                         return PF_DATA_PART_CHECK_RESULT.DPCR_FILTER;
                     }
@@ -124,8 +124,7 @@ namespace ZentaVik.FilterApi.NetFilter
             {
                 arg.RedirectTo = RedirectBlockUri.ToString();
                 arg.ActionType = ActionType.Block;
-                var uri = url.ToUri();
-                PostBlockHttpResponse(id, uri, arg);
+                PostBlockHttpResponse(id, url.ToUri(), arg);
                 UrlFilterEventArgs.Add(arg);
                 isFiltered = true;
             }
@@ -134,8 +133,7 @@ namespace ZentaVik.FilterApi.NetFilter
                 // warning location
                 arg.RedirectTo = RedirectAskUri.ToString();
                 arg.ActionType = ActionType.Ask;
-                var uri = url.ToUri();
-                PostBlockHttpResponse(id, uri, arg);
+                PostBlockHttpResponse(id, url.ToUri(), arg);
                 UrlFilterEventArgs.Add(arg);
                 isFiltered = true;
             }
@@ -258,7 +256,7 @@ namespace ZentaVik.FilterApi.NetFilter
             {
                 bytesRead = pStream.read(new IntPtr(numPtr), (uint)pStream.size());
                 var chArray = new char[bytesRead];
-                for (var index = 0; (long)index < bytesRead; ++index)
+                for (var index = 0; index < bytesRead; ++index)
                     chArray[index] = (char)chBuffer[index];
                 return new string(chArray);
             }

@@ -21,8 +21,7 @@ namespace ZentaVik.FilterApi.NetFilter
         public void tcpConnectRequest(ulong id, ref NF_TCP_CONN_INFO pConnInfo)
         {
             if (Closed) return;
-            var strIp = pConnInfo.GetIpAddress();
-            var hostname = strIp.GetHostname();
+            var hostname = pConnInfo.GetIpAddress().GetHostname();
             if (ApiCallDelegates.nf_tcpIsProxy((uint)id) || (hostname.Length > 0 && AllowUrls.Any(x => x.UrlName.Contains(hostname))))
             {
                 pConnInfo.filteringFlag = (uint)NF_FilteringFlag.NF_NONE;
