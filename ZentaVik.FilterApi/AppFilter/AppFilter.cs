@@ -29,8 +29,7 @@ namespace ZentaVik.FilterApi.AppFilter {
         {
             // TCP passes only the TCP info and leaves the UDP argument null;
             // HandleConnectionRequest uses that null to mark the event as TCP.
-            NF_FILTERING_FLAG flag = this.HandleConnectionRequest(id, pConnInfo.processId, null, new NF_TCP_CONN_INFO?(pConnInfo));
-            pConnInfo.filteringFlag = (uint) flag;
+            pConnInfo.filteringFlag = (uint) this.HandleConnectionRequest(id, pConnInfo.processId, null, new NF_TCP_CONN_INFO?(pConnInfo));
         }
 
         public void tcpConnected(ulong id, NF_TCP_CONN_INFO pConnInfo)
@@ -316,8 +315,8 @@ namespace ZentaVik.FilterApi.AppFilter {
 
         private static void SetBaseRules()
         {
-            NFAPI.nf_addRule(new NF_RULE() {filteringFlag = 16, direction = 2}, 0);
-            NFAPI.nf_addRule(new NF_RULE() {filteringFlag = 2, protocol = 17, direction = 2}, 0);
+            NFAPI.nf_addRule(new NF_RULE() {filteringFlag = 16, direction = (byte) NF_DIRECTION.NF_D_OUT}, 0);
+            NFAPI.nf_addRule(new NF_RULE() {filteringFlag = 2, protocol = (int) ProtocolType.Udp, direction = (byte) NF_DIRECTION.NF_D_OUT}, 0);
         }
 
         /// <summary>
