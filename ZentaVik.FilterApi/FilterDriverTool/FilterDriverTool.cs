@@ -51,26 +51,26 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             var win81 = Helper.IsWin81();
             var win7 = Helper.IsWin7();
 
-            var rrAmd64Drv = @"WfpDriver\amd64\";
-            var rrI386Drv = @"WfpDriver\i386\";
+            var amd64DriverFolder = @"WfpDriver\amd64\";
+            var i386DriverFolder = @"WfpDriver\i386\";
 
-            string sourcePathForWin, buildPathForWin;
+            string amd64DriverPath, i386DriverPath;
             // On Windows 8, 8.1 and 10 the plain amd64 and i386 folders are used; Windows 7 and
             // anything not detected fall back to the Win7 subfolders.
             if (!win7 && (win80 || win81 || win10))
             {
-                sourcePathForWin = rrAmd64Drv + NewDriverName;
-                buildPathForWin = rrI386Drv + NewDriverName;
+                amd64DriverPath = amd64DriverFolder + NewDriverName;
+                i386DriverPath = i386DriverFolder + NewDriverName;
             }
             else
             {
-                sourcePathForWin = rrAmd64Drv + @"Win7\" + NewDriverName;
-                buildPathForWin = rrI386Drv + @"Win7\" + NewDriverName;
+                amd64DriverPath = amd64DriverFolder + @"Win7\" + NewDriverName;
+                i386DriverPath = i386DriverFolder + @"Win7\" + NewDriverName;
             }
 
             // Bitness follows the operating system, not this process, so a 32-bit process on
             // 64-bit Windows still picks the amd64 build.
-            this._fullDriverPath = Path.Combine(baseDriverPath, Helper.Is64BitOs() ? sourcePathForWin : buildPathForWin);
+            this._fullDriverPath = Path.Combine(baseDriverPath, Helper.Is64BitOs() ? amd64DriverPath : i386DriverPath);
         }
 
         /// <summary>
@@ -169,14 +169,14 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             // in IsRegistered.
             var registrationName = Path.GetFileNameWithoutExtension(driverName);
 
-            var nfSTatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
+            var nfStatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
                 lock (DriverLock)
                 {
-                    nfSTatus = ApiCallDelegates.nf_registerDriver(registrationName);
+                    nfStatus = ApiCallDelegates.nf_registerDriver(registrationName);
                 }
 
-            return nfSTatus;
+            return nfStatus;
         }
 
         /// <summary>
@@ -194,14 +194,14 @@ namespace ZentaVik.FilterApi.FilterDriverTool
 
             var registrationName = Path.GetFileNameWithoutExtension(driverName);
 
-            var nfSTatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
+            var nfStatus = NF_STATUS.NF_STATUS_NOT_INITIALIZED;
 
                 lock (DriverLock)
                 {
-                    nfSTatus = ApiCallDelegates.nf_unRegisterDriver(registrationName);
+                    nfStatus = ApiCallDelegates.nf_unRegisterDriver(registrationName);
                 }
 
-                return nfSTatus;
+                return nfStatus;
         }
 
         /// <summary>
@@ -211,8 +211,8 @@ namespace ZentaVik.FilterApi.FilterDriverTool
         /// <returns></returns>
         public bool IsRegistered(string driverName)
         {
-            var driverNameNoExtention = Path.GetFileNameWithoutExtension(driverName);
-            var subkey = $@"{RegSubkey}\{driverNameNoExtention}";
+            var driverNameNoExtension = Path.GetFileNameWithoutExtension(driverName);
+            var subkey = $@"{RegSubkey}\{driverNameNoExtension}";
 
             // The key is read from CurrentControlSet, the active control set.
             using var key = Registry.LocalMachine.OpenSubKey(subkey, false);
@@ -220,10 +220,10 @@ namespace ZentaVik.FilterApi.FilterDriverTool
                 return false;
 
             // If the item is pending deletion, it IS NOT REALLY registered.
-            var kstringArray = Helper.SearchRegistryForValue("DeleteFlag", key);
-            if (kstringArray.Length > 0)
+            var foundValues = Helper.SearchRegistryForValue("DeleteFlag", key);
+            if (foundValues.Length > 0)
             {
-                var deleteStatus = Convert.ToInt32(kstringArray[0]);
+                var deleteStatus = Convert.ToInt32(foundValues[0]);
                 if (deleteStatus == 1)
                 {
                     return false;
@@ -231,11 +231,11 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             }
 
             // If the display name IS NOT SET, it is NOT REALLY registered.
-            kstringArray = Helper.SearchRegistryForValue("DisplayName", key);
+            foundValues = Helper.SearchRegistryForValue("DisplayName", key);
             // The DisplayName must equal the extensionless driver name, ignoring case, for the
             // entry to count as registered.
-            if (kstringArray.IsNullOrEmpty()
-                || !kstringArray[0].ToString().Equals(driverNameNoExtention, StringComparison.OrdinalIgnoreCase))
+            if (foundValues.IsNullOrEmpty()
+                || !foundValues[0].ToString().Equals(driverNameNoExtension, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -275,7 +275,7 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             {
                 try
                 {
-                    var moveStatus = HelperFunctions.MoveFileEx(
+                    HelperFunctions.MoveFileEx(
                         $@"{Environment.SystemDirectory}\drivers\" + prevDriverName,
                         null,
                         HelperFunctions.MoveFileFlags.MoveFile_DelayUntilReboot);
