@@ -128,16 +128,16 @@ namespace ZentaVik.FilterApi.FilterDriverTool
                 // Get the host IP addresses:
                 retList = Dns.GetHostAddresses(host).Select(item => item.ToString()).ToList();
             }
-            catch (ArgumentNullException exc1)
+            catch (ArgumentNullException)
             {
             }
-            catch (ArgumentOutOfRangeException exc2)
+            catch (ArgumentOutOfRangeException)
             {
             }
-            catch (SocketException exc3)
+            catch (SocketException)
             {
             }
-            catch (ArgumentException exc4)
+            catch (ArgumentException)
             {
             }
 
@@ -154,16 +154,16 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             {
                 returnAddress = Dns.GetHostEntry(hostname).AddressList[0].ToString();
             }
-            catch (ArgumentNullException exc1)
+            catch (ArgumentNullException)
             {
             }
-            catch (ArgumentOutOfRangeException exc2)
+            catch (ArgumentOutOfRangeException)
             {
             }
-            catch (SocketException exc3)
+            catch (SocketException)
             {
             }
-            catch (ArgumentException exc4)
+            catch (ArgumentException)
             {
             }
 
