@@ -174,10 +174,10 @@ namespace ZentaVik.FilterApi.Helpers
                 for (int i = 0; i < subkeyNames.Length; i++)
                     if (subkeyNames[i].Equals(aKeyName, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        RegistryKey _returnKey = null;
+                        RegistryKey foundKey = null;
                         try
                         {
-                            _returnKey =
+                            foundKey =
                                 aRegistryEntryPoint.OpenSubKey(aKeyName, RegistryKeyPermissionCheck.ReadSubTree);
                         }
                         catch (Exception)
@@ -186,7 +186,7 @@ namespace ZentaVik.FilterApi.Helpers
 
                         // If the matching child cannot be opened, null is returned at once and
                         // deeper levels are not searched.
-                        return _returnKey;
+                        return foundKey;
                     }
 
                 for (int i = 0; i < subkeyNames.Length; i++)
