@@ -35,8 +35,8 @@ namespace ZentaVik.FilterApi.Api
     public delegate NF_STATUS NfTcpCloseDelegate(ulong id);
     public delegate NF_STATUS NfTcpDisableFilteringDelegate(ulong id);
     public delegate bool NfTcpIsProxyDelegate(uint processId);
-    public delegate NF_STATUS NfTcpPostReceiveDelegate(ulong id, IntPtr buf, int le);
-    public delegate NF_STATUS NfTcpPostSendDelegate(ulong id, IntPtr buf, int le);
+    public delegate NF_STATUS NfTcpPostReceiveDelegate(ulong id, IntPtr buf, int len);
+    public delegate NF_STATUS NfTcpPostSendDelegate(ulong id, IntPtr buf, int len);
     public delegate NF_STATUS NfTcpSetConnectionStateDelegate(ulong id, int suspended);
     public delegate NF_STATUS NfUdpDisableFilteringDelegate(ulong id);
     /// <summary>
