@@ -87,9 +87,9 @@ namespace Service
 			int startIndex = aCommandString.IndexOf("-LID ", StringComparison.InvariantCultureIgnoreCase) + 5;
 			if (startIndex >= 5)
 			{
-				int length = aCommandString.IndexOf("\r", startIndex, StringComparison.InvariantCultureIgnoreCase);
-				length = length == -1 ? aCommandString.Length : length;
-				return aCommandString.Substring(startIndex, length - startIndex);
+				int endIndex = aCommandString.IndexOf("\r", startIndex, StringComparison.InvariantCultureIgnoreCase);
+				endIndex = endIndex == -1 ? aCommandString.Length : endIndex;
+				return aCommandString.Substring(startIndex, endIndex - startIndex);
 			}
 			return string.Empty;
 
