@@ -91,8 +91,7 @@ namespace ZentaVik.Communication
                     _mPipeFactory.Closed -= _mPipeFactory_Closed;
                     _mPipeFactory.Abort();
                 }
-                string endpointAddress = String.Format("{0}/{1}", "net.pipe://localhost/ZentaVik6ServicePipe", _mPipeName);
-                EndpointAddress epAddress = new EndpointAddress(endpointAddress);
+                EndpointAddress epAddress = new EndpointAddress(String.Format("{0}/{1}", "net.pipe://localhost/ZentaVik6ServicePipe", _mPipeName));
                 NetNamedPipeBinding netPipeBinding = new NetNamedPipeBinding();
                 // Wrapping in a CustomBinding exposes the transport element, so the
                 // connection-pool idle timeout, which the standard binding does not surface, can
