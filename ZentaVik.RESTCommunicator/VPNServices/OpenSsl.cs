@@ -50,9 +50,7 @@ namespace ZentaVik.RESTCommunicator.VPNServices
             };
             try
             {
-                string res =
-                    await Helper.ExecuteProcessAndGetResult(openSslStartInfo, false);
-                Debug.Write(res);
+                Debug.Write(await Helper.ExecuteProcessAndGetResult(openSslStartInfo, false));
             }
             catch (Exception ex)
             {
@@ -96,11 +94,11 @@ namespace ZentaVik.RESTCommunicator.VPNServices
             {
                 return res;
             }
-            bool crtCreated = await
+            bool requestCreated = await
                 ExecOpenSsl(string.Format(@"req -subj ""{2}"" -config ""{1}"" -nodes -newkey rsa:2048 -keyout ""{0}"" -out ""{3}""",
                     EscapeQuoted(keyFileOut + ".key"), EscapeQuoted(_openSslConfig),
                     EscapeQuoted("/C=RO/CN=" + userName), EscapeQuoted(keyFileOut + ".req")));
-            if (crtCreated)
+            if (requestCreated)
             {
                 res = keyFileOut + ".req";
             }
