@@ -10,9 +10,9 @@ namespace ZalbeLio.Components.CreateProcess
         /// <summary>
         /// Starts a Process with a debugger attached, then detaches it so the process runs.
         /// </summary>
-        /// <param name="aExecuteable">The atexecuteable.</param>
-        /// <param name="aParams">The atparams.</param>
-        public static void CreateProcessWithDebug(string aExecuteable, string aParams)
+        /// <param name="aExecutable">The program to start.</param>
+        /// <param name="aParams">The command line it is started with.</param>
+        public static void CreateProcessWithDebug(string aExecutable, string aParams)
         {
             PROCESS_INFORMATION sProcessInfo = new PROCESS_INFORMATION();
             STARTUPINFO stSTARTUPINFO = new STARTUPINFO();
@@ -22,7 +22,7 @@ namespace ZalbeLio.Components.CreateProcess
             stProcessAttribs.length = Marshal.SizeOf(stProcessAttribs);
             stThreadAttribs.length = Marshal.SizeOf(stThreadAttribs);
 
-            bool created = CreateProcess(aExecuteable, aParams, ref stProcessAttribs, ref stThreadAttribs, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo);
+            bool created = CreateProcess(aExecutable, aParams, ref stProcessAttribs, ref stThreadAttribs, false, Convert.ToUInt32(ProcessCreationFlags.DEBUG_ONLY_THIS_PROCESS), IntPtr.Zero, null, ref stSTARTUPINFO, out sProcessInfo);
             HelperFunctions.DebugLine(created.ToString());
             if (!created)
             {
@@ -54,7 +54,7 @@ namespace ZalbeLio.Components.CreateProcess
         /// <param name="lpCurrentDirectory">The lp current directory.</param>
         /// <param name="lpStartupInfo">The lp startup info.</param>
         /// <param name="lpProcessInformation">The lp process information.</param>
-        /// <returns>True if process is launcher otherwise false</returns>
+        /// <returns>True if process is launched otherwise false</returns>
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool CreateProcess(
             string lpApplicationName,
