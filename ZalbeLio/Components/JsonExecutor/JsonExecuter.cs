@@ -84,22 +84,22 @@ namespace ZalbeLio.Components.JsonExecutor
             var request = JToken.Parse(aJsonString);
             if (request[@"func"] != null)
             {
-                var myMethods = Executer.GetType().GetMethods();
+                var executerMethods = Executer.GetType().GetMethods();
 
                 var functionsToCall = new List<JsonCallFunction>();
                 var functionInResult = false;
 
                 BrowserCallBackDelegate jsCallBackDelegate = null;
-                foreach (MethodInfo f in myMethods)
+                foreach (MethodInfo method in executerMethods)
                 {
-                    if (f.Name.Equals(request[@"func"].ToString(), StringComparison.InvariantCultureIgnoreCase))
+                    if (method.Name.Equals(request[@"func"].ToString(), StringComparison.InvariantCultureIgnoreCase))
                     {
                         if (jsCallBackDelegate == null)
                         {
                             if (request[@"callback"] != null && (!string.IsNullOrEmpty(request[@"callback"].ToString()) && document != null))
                                 jsCallBackDelegate = GetJsFunction(request[@"callback"].ToString(), document);
                         }
-                        var funcParameters = f.GetParameters();
+                        var funcParameters = method.GetParameters();
                         var filteredParams = new List<object>();
 
                         var hasCallBackDelegate = false;
@@ -130,7 +130,7 @@ namespace ZalbeLio.Components.JsonExecutor
                             var jsCallFunction = new JsonCallFunction
                             {
                                 CallBackDelegate = jsCallBackDelegate,
-                                Function = f,
+                                Function = method,
                                 Parameters = filteredParams.ToArray(),
                                 HasCallBackDelegate = hasCallBackDelegate
                             };
@@ -161,7 +161,7 @@ namespace ZalbeLio.Components.JsonExecutor
                     }
                 }
 
-                if (myMethods.Length == 0 || !functionInResult)
+                if (executerMethods.Length == 0 || !functionInResult)
                 {
                     HelperFunctions.DebugLine(string.Format("Could not find a Function called {0} WITH PARAMS {1}",
                         request[@"func"], request[@"params"]));
