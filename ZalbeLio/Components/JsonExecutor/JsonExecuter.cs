@@ -127,14 +127,13 @@ namespace ZalbeLio.Components.JsonExecutor
                         if (funcParameters.Length == filteredParams.Count)
                         {
                             functionInResult = true;
-                            var jsCallFunction = new JsonCallFunction
+                            functionsToCall.Add(new JsonCallFunction
                             {
                                 CallBackDelegate = jsCallBackDelegate,
                                 Function = method,
                                 Parameters = filteredParams.ToArray(),
                                 HasCallBackDelegate = hasCallBackDelegate
-                            };
-                            functionsToCall.Add(jsCallFunction);
+                            });
                         }
                     }
                 }
