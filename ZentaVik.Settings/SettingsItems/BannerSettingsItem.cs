@@ -21,11 +21,11 @@ namespace ZentaVik.Settings.SettingsItems
 		public string GetSettingsAsQueryString()
 		{
 			var result = String.Empty;
-			var nKey = GetSettingsKey(false, false, false);
+			var key = GetSettingsKey(false, false, false);
 
-			if (nKey != null)
+			if (key != null)
 			{
-				foreach (var valueName in nKey.GetValueNames())
+				foreach (var valueName in key.GetValueNames())
 				{
 					var name = String.Empty;
 					var value = String.Empty;
@@ -36,7 +36,7 @@ namespace ZentaVik.Settings.SettingsItems
 					{
 						if (valueName.StartsWith("Public_", StringComparison.InvariantCultureIgnoreCase))
 						{
-							value = nKey.GetValue(valueName, String.Empty).ToString();
+							value = key.GetValue(valueName, String.Empty).ToString();
 							name = valueName.Substring(7);
 						}
 
@@ -57,7 +57,7 @@ namespace ZentaVik.Settings.SettingsItems
 					{
 					}
 				}
-				nKey.Close();
+				key.Close();
 			}
 
 			return result;
@@ -69,11 +69,11 @@ namespace ZentaVik.Settings.SettingsItems
 		public Dictionary<string, string> GetSettingsAsDictionary()
 		{
 			var result = new Dictionary<string, string>();
-			var nKey = GetSettingsKey(false, false, false);
+			var key = GetSettingsKey(false, false, false);
 
-			if (nKey != null)
+			if (key != null)
 			{
-				foreach (var valueName in nKey.GetValueNames())
+				foreach (var valueName in key.GetValueNames())
 				{
 					var name = String.Empty;
 					var value = String.Empty;
@@ -82,7 +82,7 @@ namespace ZentaVik.Settings.SettingsItems
 					{
 						if (valueName.StartsWith("Public_", StringComparison.InvariantCultureIgnoreCase))
 						{
-							value = nKey.GetValue(valueName, String.Empty).ToString();
+							value = key.GetValue(valueName, String.Empty).ToString();
 							name = valueName.Substring(7);
 						}
 
@@ -102,7 +102,7 @@ namespace ZentaVik.Settings.SettingsItems
 					{
 					}
 				}
-				nKey.Close();
+				key.Close();
 			}
 
 			return result;
