@@ -16,9 +16,9 @@ namespace ZentaVik.Settings.SettingsItems
 				// through the JSON parser.
 				if (data.Trim().StartsWith("{") && data.Contains("value") && data.Contains("expires"))
 				{
-					var @this = JsonConvert.DeserializeObject<KvStoreData>(data);
-					value = @this.value;
-					expires = @this.expires;
+					var parsed = JsonConvert.DeserializeObject<KvStoreData>(data);
+					value = parsed.value;
+					expires = parsed.expires;
 					return true;
 				}
 				return false;
