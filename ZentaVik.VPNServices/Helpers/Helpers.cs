@@ -45,9 +45,9 @@ namespace ZentaVik.VPNServices.Helpers
             }
         }
 
-        public static void SetNetworkCardStatus(string aNetworkCardname, bool setDisabled)
+        public static void SetNetworkCardStatus(string aNetworkCardName, bool setDisabled)
         {
-            HelperFunctions.ExecuteProcessAndGetResult("netsh", string.Format("interface set interface \"{0}\" {1}", StripQuotes(aNetworkCardname), setDisabled ? "DISABLED" : "ENABLED"), true);
+            HelperFunctions.ExecuteProcessAndGetResult("netsh", string.Format("interface set interface \"{0}\" {1}", StripQuotes(aNetworkCardName), setDisabled ? "DISABLED" : "ENABLED"), true);
         }
 
         public static void DisableAllNetworkCards(string dataPath)
@@ -110,13 +110,13 @@ namespace ZentaVik.VPNServices.Helpers
                                 // other subkey is skipped.
                                 if (regKey != null && regKey.GetValue("NetCfgInstanceId", String.Empty).ToString().Equals(adapter.Id, StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    var matchingDriverId = regKey.GetValue("MatchingDeviceId", String.Empty).ToString();
-                                    Debug.WriteLine(string.Format("FOUND ADAPTER {0} WITH {1}", adapter.Description, matchingDriverId));
+                                    var matchingDeviceId = regKey.GetValue("MatchingDeviceId", String.Empty).ToString();
+                                    Debug.WriteLine(string.Format("FOUND ADAPTER {0} WITH {1}", adapter.Description, matchingDeviceId));
 
                                     // Only a MatchingDeviceId of exactly "tap0901" is
                                     // version-checked; another TAP adapter that matches here
                                     // leaves the loop running and can still end in false.
-                                    if (matchingDriverId.Equals("tap0901"))
+                                    if (matchingDeviceId.Equals("tap0901"))
                                     {
                                         // An empty or malformed DriverVersion throws here; the
                                         // catch logs it and the search moves on to the next
