@@ -122,11 +122,11 @@ namespace ZentaVik.VPNServices
 
         private void RandOpenVpnPort()
         {
-            var r = new Random(DateTime.Now.Millisecond);
+            var random = new Random(DateTime.Now.Millisecond);
             // The port is picked from 2000 to 65499 with a seed based only on the current
             // millisecond, so it may collide with a port in use. Socket bind failures are handled
             // by choosing again.
-            _mOpenVpnManagementPort = r.Next(2000, 65500);
+            _mOpenVpnManagementPort = random.Next(2000, 65500);
         }
 
         private async Task<bool> ExecOpenVpn(string openVpnParams)
@@ -148,9 +148,9 @@ namespace ZentaVik.VPNServices
                         }
                     }
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    OnDebugDataAvailable?.Invoke("RESTARTING A NEW CONNECTION WHILE CONNECTION WAS NOT NULL EX " + ex1.Message);
+                    OnDebugDataAvailable?.Invoke("RESTARTING A NEW CONNECTION WHILE CONNECTION WAS NOT NULL EX " + ex.Message);
                 }
             }
 
@@ -247,15 +247,15 @@ namespace ZentaVik.VPNServices
             var openEvent = OpenEvent(EventAllAccess, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
-                using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
-                arEvent.Set();
+                using var quitEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
+                quitEvent.Set();
                 // Setting the event and then polling it drains any earlier quit signal. Each time
                 // it is still signaled within 100 ms, it is reset and checked again, so the new
                 // process does not start with the event already set and quit at once.
-                while (await Helpers.Helpers.WaitOneAsync(arEvent, TimeSpan.FromMilliseconds(100)))
+                while (await Helpers.Helpers.WaitOneAsync(quitEvent, TimeSpan.FromMilliseconds(100)))
                 {
                     OnDebugDataAvailable?.Invoke("RESET EVENT");
-                    arEvent.Reset();
+                    quitEvent.Reset();
                 }
             }
 
@@ -400,8 +400,8 @@ namespace ZentaVik.VPNServices
             var openEvent = OpenEvent(EventAllAccess, true, "ZentaVik5OVPNQuit");
             if (IntPtr.Zero != openEvent)
             {
-                using var arEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
-                arEvent.Set();
+                using var quitEvent = new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(openEvent, true) };
+                quitEvent.Set();
             }
             if (_mOpenVpnEx != null)
             {
@@ -724,7 +724,7 @@ namespace ZentaVik.VPNServices
             await DisconnectFromVpnServer(false);
         }
 
-        private async Task HandleInactivityTimeOut(bool signal = false)
+        private async Task HandleInactivityTimeOut(bool sendDisconnectEvent = false)
         {
             switch (_mConnectionStatus)
             {
@@ -739,7 +739,7 @@ namespace ZentaVik.VPNServices
             // on its own, and only OnConnectionDropped is raised.
             if (DisconnectOnDroppedConnection)
             {
-                await DisconnectFromVpnServer(signal);
+                await DisconnectFromVpnServer(sendDisconnectEvent);
             }
         }
 
@@ -898,12 +898,12 @@ namespace ZentaVik.VPNServices
             {
                 return;
             }
-            var matches = _mByteCountRegEx.Match(line);
+            var match = _mByteCountRegEx.Match(line);
 
             // TryParse failures leave the counter at 0. A line that does not match the pattern is
             // reported as 0 bytes in and 0 bytes out, not skipped.
-            ulong.TryParse(matches.Groups[1].Value, out var bytesReceived);
-            ulong.TryParse(matches.Groups[2].Value, out var bytesSent);
+            ulong.TryParse(match.Groups[1].Value, out var bytesReceived);
+            ulong.TryParse(match.Groups[2].Value, out var bytesSent);
             OnTrafficDataAvailable?.Invoke(bytesReceived, bytesSent);
 
         }
