@@ -328,8 +328,8 @@ namespace ZentaVik.VPNServices
             // may be written.
             DeleteAuthFile();
             _mAuthFile = string.Empty;
-            // proxy is dereferenced without a null check, so callers must pass a ProxyServer,
-            // using ProxyServerType.None when there is no proxy.
+            // proxy is a struct: its default, with ProxyServerType.None, means no proxy, and its
+            // other fields are then not read.
             if (proxy.ProxyType != ProxyServerType.None)
             {
                 if (proxy.ProxyType == ProxyServerType.Http)
