@@ -41,7 +41,7 @@ namespace ZentaVik.VPNServices
         protected bool ExecOpenSsl(string openSslParams)
         {
             bool succeeded = true;
-            ProcessStartInfo process = new ProcessStartInfo
+            ProcessStartInfo processStartInfo = new ProcessStartInfo
             {
                 FileName = Path.Combine(_mOpenSslBinDir, "openssl.exe"),
                 CreateNoWindow = true,
@@ -51,7 +51,7 @@ namespace ZentaVik.VPNServices
             };
             try
             {
-                Debug.Write(ZalbeLio.Helpers.HelperFunctions.ExecuteProcessAndGetResult(process, false));
+                Debug.Write(ZalbeLio.Helpers.HelperFunctions.ExecuteProcessAndGetResult(processStartInfo, false));
             }
             catch (Exception e)
             {

@@ -86,17 +86,17 @@ namespace ZentaVik.VPNServices.OpenVPN
         {
             try
             {
-                var splittedCommands = SplitOpenVpnCommands(commandLineString);
+                var splitCommands = SplitOpenVpnCommands(commandLineString);
 
-                foreach (var command in splittedCommands)
+                foreach (var command in splitCommands)
                 {
                     // Only the first word of a segment is the option name. Its arguments are not
                     // checked against either list.
-                    var splittedLine = command.Split(new[] { ' ', '\t' });
+                    var splitLine = command.Split(new[] { ' ', '\t' });
 
-                    if (splittedLine.Length == 0) continue;
+                    if (splitLine.Length == 0) continue;
 
-                    var trimmedCommand = TrimOpenVpnCommand(splittedLine[0]);
+                    var trimmedCommand = TrimOpenVpnCommand(splitLine[0]);
 
                     if (string.IsNullOrWhiteSpace(trimmedCommand)) continue;
 
@@ -117,26 +117,26 @@ namespace ZentaVik.VPNServices.OpenVPN
 
         private static string RemoveUnknownCommands(string commandLineString, string[] whiteList)
         {
-            var splittedCommands = SplitOpenVpnCommands(commandLineString);
+            var splitCommands = SplitOpenVpnCommands(commandLineString);
             var removed = true;
             // One segment is removed per pass and the scan starts again, because removing from the
             // list inside the foreach would invalidate the enumerator.
             while (removed)
             {
                 removed = false;
-                foreach (var command in splittedCommands)
+                foreach (var command in splitCommands)
                 {
-                    var splittedLine = command.Split(new[] { ' ', '\t' });
+                    var splitLine = command.Split(new[] { ' ', '\t' });
 
-                    if (splittedLine.Length == 0) continue;
+                    if (splitLine.Length == 0) continue;
 
-                    var trimmedCommand = TrimOpenVpnCommand(splittedLine[0]);
+                    var trimmedCommand = TrimOpenVpnCommand(splitLine[0]);
 
                     if (string.IsNullOrWhiteSpace(trimmedCommand)) continue;
 
                     if (!whiteList.Contains(trimmedCommand))
                     {
-                        splittedCommands.Remove(command);
+                        splitCommands.Remove(command);
                         Debug.WriteLine("WARNING: DETECTED \"" + trimmedCommand + "\". REMOVING THIS, AS IT'S NOT WHITELISTED!");
                         removed = true;
                         break;
@@ -145,7 +145,7 @@ namespace ZentaVik.VPNServices.OpenVPN
             }
             // Rejoins the kept segments with "--". For example, "", "dev tun " joins back to
             // "--dev tun "; with no segment left the result is empty.
-            return string.Join("--", splittedCommands);
+            return string.Join("--", splitCommands);
         }
     }
 }
