@@ -228,9 +228,9 @@ namespace ZentaVik.FilterApi.AppFilter {
         /// </summary>
         /// <param name="ipAddress"></param>
         /// <returns></returns>
-        public static IpAddresssWithMask ToIpAddressWithMask(this string ipAddress)
+        public static IpAddressWithMask ToIpAddressWithMask(this string ipAddress)
         {
-            return new IpAddresssWithMask(ipAddress);
+            return new IpAddressWithMask(ipAddress);
         }
 
         /// <summary>

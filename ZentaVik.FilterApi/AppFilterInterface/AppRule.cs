@@ -16,7 +16,7 @@ namespace ZentaVik.FilterApi.AppFilterInterface
 
         private Regex _processRegex;
 
-        public IpAddresssWithMask Ip { get; set; }
+        public IpAddressWithMask Ip { get; set; }
 
         public uint Pid { get; set; }
 

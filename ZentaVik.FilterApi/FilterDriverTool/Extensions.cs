@@ -170,9 +170,9 @@ namespace ZentaVik.FilterApi.FilterDriverTool
             return returnAddress;
         }
 
-        public static IpAddresssWithMask ToIpAddressWithMask(this string ipAddress)
+        public static IpAddressWithMask ToIpAddressWithMask(this string ipAddress)
         {
-            return new IpAddresssWithMask(ipAddress);
+            return new IpAddressWithMask(ipAddress);
         }
 
         /// <summary>

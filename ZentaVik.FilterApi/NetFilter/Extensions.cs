@@ -163,9 +163,9 @@ namespace ZentaVik.FilterApi.NetFilter
 			return strIpAddress;
 		}
 
-		public static IpAddresssWithMask ToIpAddressWithMask(this string ipAddress)
+		public static IpAddressWithMask ToIpAddressWithMask(this string ipAddress)
 		{
-			return new IpAddresssWithMask(ipAddress);
+			return new IpAddressWithMask(ipAddress);
 		}
 
 		public static SocketAddress ToSocketAddress(this byte[] buffer)

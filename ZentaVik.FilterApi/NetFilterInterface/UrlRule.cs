@@ -22,7 +22,7 @@ namespace ZentaVik.FilterApi.NetFilterInterface
         /// The list is created in the constructor and cannot be replaced, so callers add to it
         /// instead.
         /// </summary>
-        public List<IpAddresssWithMask> Ips { get; private set; }
+        public List<IpAddressWithMask> Ips { get; private set; }
 
         public ushort Port { get; set; }
 
@@ -44,7 +44,7 @@ namespace ZentaVik.FilterApi.NetFilterInterface
 
         public UrlRule()
         {
-            this.Ips = new List<IpAddresssWithMask>();
+            this.Ips = new List<IpAddressWithMask>();
         }
     }
 }

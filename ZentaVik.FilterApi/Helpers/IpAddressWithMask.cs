@@ -4,7 +4,7 @@ namespace ZentaVik.FilterApi.Helpers {
     using System.Net.Sockets;
 
     [Serializable]
-    public class IpAddresssWithMask {
+    public class IpAddressWithMask {
         private IPAddress _mIp;
         private IPAddress _mMask;
 
@@ -13,7 +13,7 @@ namespace ZentaVik.FilterApi.Helpers {
         /// Ex : 203.0.113.126/24
         /// </summary>
         /// <param name="ipStringWithNetwork"></param>
-        public IpAddresssWithMask(string ipStringWithNetwork)
+        public IpAddressWithMask(string ipStringWithNetwork)
         {
             // Every parse failure throws a plain Exception, which TryParse turns into false.
             if (string.IsNullOrEmpty(ipStringWithNetwork))
@@ -40,13 +40,13 @@ namespace ZentaVik.FilterApi.Helpers {
                 _mMask = IPAddress.None;
         }
 
-        public IpAddresssWithMask(IPAddress aIpAddress, IPAddress aMaskAddress)
+        public IpAddressWithMask(IPAddress aIpAddress, IPAddress aMaskAddress)
         {
             _mIp = aIpAddress;
             _mMask = aMaskAddress;
         }
 
-        public IpAddresssWithMask(IPAddress aIpAddress)
+        public IpAddressWithMask(IPAddress aIpAddress)
         {
             _mIp = aIpAddress;
             _mMask = IPAddress.None;
@@ -102,11 +102,11 @@ namespace ZentaVik.FilterApi.Helpers {
             return string.Format(aFormatString, _mIp, _mMask);
         }
 
-        public static bool TryParse(string aIpOrHost, out IpAddresssWithMask address)
+        public static bool TryParse(string aIpOrHost, out IpAddressWithMask address)
         {
             try
             {
-                address = new IpAddresssWithMask(aIpOrHost);
+                address = new IpAddressWithMask(aIpOrHost);
             }
             catch (Exception)
             {
@@ -116,9 +116,9 @@ namespace ZentaVik.FilterApi.Helpers {
             return true;
         }
 
-        public static IpAddresssWithMask IpAddressToIpAdressWithMask(IPAddress ip)
+        public static IpAddressWithMask IpAddressToIpAddressWithMask(IPAddress ip)
         {
-            return new IpAddresssWithMask(ip);
+            return new IpAddressWithMask(ip);
         }
     }
 }
