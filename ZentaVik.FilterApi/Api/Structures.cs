@@ -46,13 +46,13 @@ namespace ZentaVik.FilterApi.Api
         /// Each address field here is a fixed 16 bytes, the value of NF_MAX_IP_ADDRESS_LENGTH. It
         /// is not the 28 bytes used by the connection structs.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4 * 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (Int32)NF_CONSTS.NF_MAX_IP_ADDRESS_LENGTH)]
         public byte[] localIpAddress;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4 * 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (Int32)NF_CONSTS.NF_MAX_IP_ADDRESS_LENGTH)]
         public byte[] localIpAddressMask;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4 * 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (Int32)NF_CONSTS.NF_MAX_IP_ADDRESS_LENGTH)]
         public byte[] remoteIpAddress;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4 * 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (Int32)NF_CONSTS.NF_MAX_IP_ADDRESS_LENGTH)]
         public byte[] remoteIpAddressMask;
         public uint filteringFlag;
     }
