@@ -214,8 +214,8 @@ namespace ZentaVik.FilterApi.NetFilter
                 }
                 else
                 {
-                    host = pfHeader["X-EXHDR-REQUEST-HOST"];
-                    originUrl = pfHeader["X-EXHDR-REQUEST"];
+                    host = pfHeader[CustomHTTPHeaders.HTTP_EXHDR_RESPONSE_HOST];
+                    originUrl = pfHeader[CustomHTTPHeaders.HTTP_EXHDR_RESPONSE_REQUEST];
                 }
                 var urlStartPos = originUrl.IndexOf(' ');
                 if (urlStartPos != -1)
