@@ -172,14 +172,14 @@ namespace ZentaVik.FilterApi.NetFilter
             {
                 redirectTo = AddRequestParameter(redirectTo, uri);
             }
-            var obj = PFObject.create(PF_ObjectType.OT_HTTP_RESPONSE, (uint)PF_ObjectPartition.OP_MAX);
-            SaveString(obj.getStream((uint)PF_ObjectPartition.OP_HTTP_STATUS_LINE), "HTTP/1.1 302 Found", true);
+            var responseObject = PFObject.create(PF_ObjectType.OT_HTTP_RESPONSE, (uint)PF_ObjectPartition.OP_MAX);
+            SaveString(responseObject.getStream((uint)PF_ObjectPartition.OP_HTTP_STATUS_LINE), "HTTP/1.1 302 Found", true);
             var originHost = uri.OriginalString;
             var httpHeader = new PFHeader { { "Content-Type", "text/html" }, { "Location", redirectTo }, { "Origin", originHost }, { "Connection", "close" } };
-            PFAPI.pf_writeHeader(obj.getStream((uint)PF_ObjectPartition.OP_HTTP_HEADER), httpHeader);
-            SaveString(obj.getStream((uint)PF_ObjectPartition.OP_HTTP_DATA), "HTTP/1.1 302 Found", true);
-            PFAPI.pf_postObject(id, ref obj);
-            obj.free();
+            PFAPI.pf_writeHeader(responseObject.getStream((uint)PF_ObjectPartition.OP_HTTP_HEADER), httpHeader);
+            SaveString(responseObject.getStream((uint)PF_ObjectPartition.OP_HTTP_DATA), "HTTP/1.1 302 Found", true);
+            PFAPI.pf_postObject(id, ref responseObject);
+            responseObject.free();
             FireFilterEvent(arg);
         }
 
@@ -252,9 +252,9 @@ namespace ZentaVik.FilterApi.NetFilter
             {
                 pStream.seek(0, (uint)PF_StreamSeekOrigin.SEEK_BEGIN);
             }
-            fixed (byte* numPtr = chBuffer)
+            fixed (byte* bufferPtr = chBuffer)
             {
-                bytesRead = pStream.read(new IntPtr(numPtr), (uint)pStream.size());
+                bytesRead = pStream.read(new IntPtr(bufferPtr), (uint)pStream.size());
                 var chArray = new char[bytesRead];
                 for (var index = 0; index < bytesRead; ++index)
                     chArray[index] = (char)chBuffer[index];
@@ -271,8 +271,8 @@ namespace ZentaVik.FilterApi.NetFilter
             }
             foreach (var ch in s)
             {
-                var num = (byte)ch;
-                if (pStream.write(new IntPtr(&num), 1U) < 1U) return false;
+                var charByte = (byte)ch;
+                if (pStream.write(new IntPtr(&charByte), 1U) < 1U) return false;
             }
             return true;
         }
@@ -286,7 +286,7 @@ namespace ZentaVik.FilterApi.NetFilter
 
         private bool IsUrlInRules(string url, List<UrlRule> rules, out UrlRule rule)
         {
-            var isRet = false;
+            var isFound = false;
             rule = null;
             if (rules.Count == 0) return false;
             lock (_nonStaticLockObject)
@@ -297,20 +297,20 @@ namespace ZentaVik.FilterApi.NetFilter
                     {
                         if (url.Contains(item.UrlName))
                         {
-                            isRet = true;
+                            isFound = true;
                             rule = item;
                         }
                     }
                     else if (item.UrlName.Equals(url))
                     {
-                        isRet = true;
+                        isFound = true;
                         rule = item;
                     }
-                    if (isRet) 
+                    if (isFound) 
                         break;
                 }
             }
-            return isRet;
+            return isFound;
         }
         #endregion
     }
