@@ -48,7 +48,7 @@ namespace ZentaVik.FilterApi.NetFilter
 
             try
             {
-                if (ApiCallDelegates.nf_init("cgnetfilter1521", PFAPI.pf_getNFEventHandler()) != 0)
+                if (ApiCallDelegates.nf_init("cgnetfilter1521", PFAPI.pf_getNFEventHandler()) != NF_STATUS.NF_STATUS_SUCCESS)
                 {
                     throw new FilterException(ReturnCode.FailNetStart, $"{GetType().Name}.{MethodBase.GetCurrentMethod().Name} NF init failed!");
                 }
