@@ -327,7 +327,7 @@ namespace ZentaVik.FilterApi.AppFilter {
         {
             if (IsStarted) {
                 Closed = isClosed;
-                CloseExistedConnection();
+                CloseExistingConnections();
                 this.Destroy();
                 this.ClearRules();
                 IsStarted = false;
@@ -489,7 +489,7 @@ namespace ZentaVik.FilterApi.AppFilter {
         /// Pending TCP connects are completed through the driver and then closed. UDP entries are
         /// simply dropped with the clear.
         /// </summary>
-        private void CloseExistedConnection()
+        private void CloseExistingConnections()
         {
             lock (AppFilterEventArgs) {
                 Parallel.ForEach(AppFilterEventArgs, item => {

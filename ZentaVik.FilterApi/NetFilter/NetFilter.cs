@@ -84,7 +84,7 @@ namespace ZentaVik.FilterApi.NetFilter
         public void Stop(bool isClosed = false)
         {
             Closed = isClosed;
-            CloseExistedConnection();
+            CloseExistingConnections();
             Destroy();
             ClearRules();
         }
@@ -540,7 +540,7 @@ namespace ZentaVik.FilterApi.NetFilter
             }
         }
 
-        private void CloseExistedConnection()
+        private void CloseExistingConnections()
         {
             ApiCallDelegates.nf_deleteRules();
         }
