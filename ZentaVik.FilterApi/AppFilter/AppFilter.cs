@@ -106,11 +106,10 @@ namespace ZentaVik.FilterApi.AppFilter {
                                 doSend = false;
                         }
                         //  udp wait only one action
-                        AppFilterEventArg eventArg;
                         // The entry is removed after the first datagram unless it is a Block
                         // verdict, kept until the socket closes. Datagrams with no entry are sent.
                         if (arg.ActionType != ActionType.Block)
-                            AppFilterEventArgs.TryRemove(GetConnectionDictionaryEntry(id, true), out eventArg);
+                            AppFilterEventArgs.TryRemove(GetConnectionDictionaryEntry(id, true), out _);
                     }
                 }
             }
@@ -148,18 +147,18 @@ namespace ZentaVik.FilterApi.AppFilter {
                 return NF_FILTERING_FLAG.NF_ALLOW;
 
             // ignorePid is true, so rules match on name for any pid of that program.
-            LinkedList<AppRule> foundProcess = this.FindProcessNameInRules(processId, processName, true);
+            LinkedList<AppRule> foundRules = this.FindProcessNameInRules(processId, processName, true);
             // With no rule for the name, the connection is allowed and no event is raised. An
             // event is only raised for names that already have a rule.
-            if ((foundProcess == null) || (foundProcess.Count == 0))
+            if ((foundRules == null) || (foundRules.Count == 0))
                 return NF_FILTERING_FLAG.NF_ALLOW;
-            if (foundProcess.Count > 0) {
+            if (foundRules.Count > 0) {
                 // The first rule that yields a verdict wins, so the order of AppRules decides
                 // between conflicting rules.
-                foreach (var process in foundProcess) {
-                    if ((process.Pid == processId) && (process.ActionType == ActionType.AllowOnce) || (process.ActionType == ActionType.Allow))
+                foreach (var rule in foundRules) {
+                    if ((rule.Pid == processId) && (rule.ActionType == ActionType.AllowOnce) || (rule.ActionType == ActionType.Allow))
                         return NF_FILTERING_FLAG.NF_ALLOW;
-                    if ((process.Pid == processId) && (process.ActionType == ActionType.BlockOnce) || (process.ActionType == ActionType.Block))
+                    if ((rule.Pid == processId) && (rule.ActionType == ActionType.BlockOnce) || (rule.ActionType == ActionType.Block))
                         return NF_FILTERING_FLAG.NF_BLOCK;
                 }
             }
@@ -171,7 +170,7 @@ namespace ZentaVik.FilterApi.AppFilter {
                 Pid = processId,
                 ProcessName = processName,
                 Protocol = Helper.GetInternalProtocolType((udpConnInfo == null) ? ProtocolType.Tcp : ProtocolType.Udp),
-                ActionType = foundProcess.First.Value.ActionType,
+                ActionType = foundRules.First.Value.ActionType,
                 IsHandled = false,
                 IsFired = false,
                 IsUdp = udpConnInfo != null
@@ -208,15 +207,15 @@ namespace ZentaVik.FilterApi.AppFilter {
             // A queued event with the same pid suppresses a new one. A different pid also
             // suppresses it, but only once that event has fired.
             if (foundProcessesWithSamePid.Count == 0) {
-                AppFilterEventArg alreadyAddOne = null;
+                AppFilterEventArg alreadyFiredEvent = null;
                 foreach (var process in foundProcessesWithDifferentPid) {
                     if (!processName.Equals(process.ProcessName) || !process.IsFired) continue;
-                    alreadyAddOne = process;
+                    alreadyFiredEvent = process;
                     break;
                 }
                 // Connections on the same program while an event is pending are allowed without a
                 // second prompt.
-                if (alreadyAddOne == null)
+                if (alreadyFiredEvent == null)
                     this.FireAndAddInQueue(appFilterEventArg);
             }
 
@@ -369,9 +368,9 @@ namespace ZentaVik.FilterApi.AppFilter {
         private void SetProcessAction(uint pId, string processName, ActionType action, bool doSubChecks)
         {
             LinkedList<AppFilterEventArg> foundProcessesWithDifferentPid = new LinkedList<AppFilterEventArg>();
-            LinkedList<AppRule> foundProcess;
+            LinkedList<AppRule> foundRules;
             lock (AppRules) {
-                foundProcess = Helper.SmartFind(pId, processName, AppRules, action == ActionType.Allow || action == ActionType.Block);
+                foundRules = Helper.SmartFind(pId, processName, AppRules, action == ActionType.Allow || action == ActionType.Block);
             }
 
             // For a one-time decision, queued events of the same program under other pids are
@@ -387,13 +386,13 @@ namespace ZentaVik.FilterApi.AppFilter {
                 }
             }
 
-            if ((foundProcess != null) && (foundProcess.Count > 0)) {
-                foreach (var process in foundProcess) {
-                    process.ActionType = action;
+            if ((foundRules != null) && (foundRules.Count > 0)) {
+                foreach (var rule in foundRules) {
+                    rule.ActionType = action;
                     // Ask leaves pending events queued. Any other action removes them, since the
                     // verdict now comes from the rule.
                     if (action != ActionType.Ask)
-                        RemoveEventsForRule(process);
+                        RemoveEventsForRule(rule);
                 }
             }
             else {
@@ -478,8 +477,7 @@ namespace ZentaVik.FilterApi.AppFilter {
                         lock (listOfKeys) listOfKeys.AddLast(x.Key);
                 });
                 Parallel.ForEach(listOfKeys, x => {
-                        AppFilterEventArg o;
-                        AppFilterEventArgs.TryRemove(x, out o);
+                        AppFilterEventArgs.TryRemove(x, out _);
                     }
                 );
             }
