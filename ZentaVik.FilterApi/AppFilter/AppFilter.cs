@@ -505,9 +505,9 @@ namespace ZentaVik.FilterApi.AppFilter {
         }
 
         /// <summary>
-        /// Connection Already information 
-        /// Key : EndPointId
-        /// Value : information 
+        /// Events of the connections already seen
+        /// Key : "T" or "U" and the EndpointId (GetConnectionDictionaryEntry)
+        /// Value : the connection's event
         /// </summary>
         public static ConcurrentDictionary<string, AppFilterEventArg> AppFilterEventArgs { get; } = new ConcurrentDictionary<string, AppFilterEventArg>();
     }

@@ -3,8 +3,8 @@ namespace ZentaVik.FilterApi.AppFilter {
     using System;
 
     /// <summary>
-    /// Clone is shallow, but every member is a value type or an immutable string, so the copy
-    /// shares no mutable state.
+    /// Clone is shallow: the copy shares the address arrays of the connection info structs;
+    /// every other member is a value type or an immutable string.
     /// </summary>
     [Serializable]
     public class AppFilterEventArg : ICloneable {
@@ -16,8 +16,8 @@ namespace ZentaVik.FilterApi.AppFilter {
         public string ProcessName { get; set; }
         public ActionType ActionType { get; set; }
         /// <summary>
-        /// IsHandled is only initialised in the code shown; IsFired tells later requests a prompt
-        /// is already out.
+        /// IsHandled is only set, to false, when the event is made; IsFired tells later requests a
+        /// prompt is already out.
         /// </summary>
         public bool IsHandled { get; set; }
         public bool IsFired { get; set; }

@@ -180,7 +180,7 @@ namespace ZentaVik.FilterApi.FilterDriverTool
         }
 
         /// <summary>
-        /// Uns the register driver.
+        /// Unregisters the driver.
         /// </summary>
         /// <param name="driverName">Name of the driver.</param>
         /// <returns>NF_STATUS</returns>
