@@ -59,9 +59,7 @@ namespace ZentaVik.FilterApi.Api
                     System.Reflection.BindingFlags.Public |
                     System.Reflection.BindingFlags.NonPublic
                 );
-                var callDelegate = Delegate.CreateDelegate(field.FieldType, method);
-
-                field.SetValue(null, callDelegate);
+                field.SetValue(null, Delegate.CreateDelegate(field.FieldType, method));
             }
         }        
     }

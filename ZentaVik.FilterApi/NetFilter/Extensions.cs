@@ -130,8 +130,7 @@ namespace ZentaVik.FilterApi.NetFilter
 		{
 			var listIp = new List<string>();
 			try {
-				var ipArray = Dns.GetHostAddresses(host);
-				listIp.AddRange(ipArray.Select(item => item.ToString()));
+				listIp.AddRange(Dns.GetHostAddresses(host).Select(item => item.ToString()));
 			} catch (ArgumentNullException) {
 			} catch (ArgumentOutOfRangeException) {
 			} catch (SocketException) {
